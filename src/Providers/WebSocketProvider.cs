@@ -70,4 +70,25 @@ namespace BelviLor.Providers
         /// </summary>
         public bool IsError => !IsClean && !IsThreat;
     }
+    /// <summary>
+    /// The proxy's WebSocket: one connection, a receive loop that turns each JSON message into one
+    /// event, and the subscribe and agent_request messages.
+    /// </summary>
+    public class WebSocketProvider : IDisposable
+    {
+        public WebSocketProvider(string url, BelviLor.Core.Models.AIChatConfig config) { }
+
+        public event EventHandler<AgentResponseEventArgs> AgentResponseReceived;
+        public event EventHandler<WebSocketConnectionEventArgs> ConnectionStateChanged;
+        public event EventHandler<WebSocketErrorEventArgs> ErrorOccurred;
+        public event EventHandler<FileScanResultEventArgs> FileScanResultReceived;
+
+        public bool IsConnected { get { throw new NotImplementedException(); } }
+        public static string DeriveWebSocketUrl(string apiBaseUrl) { throw new NotImplementedException(); }
+        public System.Threading.Tasks.Task ConnectAsync(string jwt) { throw new NotImplementedException(); }
+        public System.Threading.Tasks.Task SubscribeSessionAsync(string sessionId) { throw new NotImplementedException(); }
+        public System.Threading.Tasks.Task SendAgentRequestAsync(string sessionId, string prompt, string[] fileUrls, object userContext) { throw new NotImplementedException(); }
+        public System.Threading.Tasks.Task DisconnectAsync() { throw new NotImplementedException(); }
+        public void Dispose() { throw new NotImplementedException(); }
+    }
 }
