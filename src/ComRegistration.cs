@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace BelviLor
@@ -23,7 +24,9 @@ namespace BelviLor
                 }
                 using (var typeLib = clsid.CreateSubKey("TypeLib"))
                 {
-                    typeLib.SetValue("", System.Runtime.InteropServices.Marshal.GetTypeLibGuidForAssembly(t.Assembly).ToString("B"));
+                    // The type library takes the assembly's Guid, as the exported .tlb does.
+                    var guid = (GuidAttribute)Attribute.GetCustomAttribute(t.Assembly, typeof(GuidAttribute));
+                    typeLib.SetValue("", "{" + guid.Value + "}");
                 }
                 using (var versao = clsid.CreateSubKey("Version"))
                 {
