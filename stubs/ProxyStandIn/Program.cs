@@ -61,10 +61,12 @@ var analytics = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "wwwroo
 if (Directory.Exists(analytics))
     app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Path.GetFullPath(analytics)), RequestPath = "/analytics" });
 
-// Everything but the token exchange and the storage PUT needs a Bearer this stand-in issued.
+// Everything but the token exchange, the analytics page and the storage PUT needs a Bearer this
+// stand-in issued.
 app.Use(async (ctx, next) =>
 {
-    bool livre = ctx.Request.Path == "/auth/partner-token" || (comStorage && ctx.Request.Host.Host == storageHost);
+    bool livre = ctx.Request.Path == "/auth/partner-token" || ctx.Request.Path.StartsWithSegments("/analytics")
+        || (comStorage && ctx.Request.Host.Host == storageHost);
     if (!livre && estado.Portador(ctx) == null)
     {
         ctx.Response.StatusCode = 401;
