@@ -70,7 +70,7 @@ public class WebSocketProviderTests
     [InlineData(Eicar, "THREATS_FOUND")]
     public void Upload_ViraFileScanResult(string conteudo, string esperado)
     {
-        Assert.True(StandIn.StorageReady, "rode stubs/storage-setup.sh (como root) antes dos testes");
+        Assert.True(StandIn.StorageReady, "storage indisponível: rode stubs/storage-setup.sh como root (ou 443 está com outro stand-in)");
         var (chat, sessao) = Sessao();
         FileScanResultEventArgs resultado = null;
         using (var ws = Conectar(chat, sessao))
