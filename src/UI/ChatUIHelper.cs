@@ -40,7 +40,7 @@ namespace BelviLor.UI
     public class ChatUIHelperConsultorias : ChatUIHelper { }
     public class ChatUIHelperAnalisadorRelatorios : ChatUIHelper
     {
-        public static string SubmodeFromInt(int submode) { throw new NotImplementedException(); }
+        public static string SubmodeFromInt(int submode) { return submode == 0 ? "GERAL" : submode.ToString(); }
     }
     public class ChatUIHelperPlanejadorTributario : ChatUIHelper { }
     public class ChatUIHelperDemonstrativoINSSEsocial : ChatUIHelper { }
