@@ -15,8 +15,11 @@ namespace BelviLor.UI
     {
         private const string PdfCssResource = "BelviLor.Resources.Chat.styles.chat.pdf.css";
 
-        /// <summary>As bolhas de usuário e assistente de um clone de #messagesArea, em sequência.</summary>
-        private const string ConversationHtmlScript = "(function(){ var ma = document.getElementById('messagesArea'); if (!ma) return ''; var c = ma.cloneNode(true); var msgs = c.querySelectorAll('.chat-message.user, .chat-message.assistant'); var h = ''; for (var i = 0; i < msgs.length; i++) { h += msgs[i].outerHTML; } return h; })();";
+        /// <summary>
+        /// As bolhas de usuário e assistente de um clone de #messagesArea, em sequência, sem as
+        /// linhas de botões (avaliar, copiar, usar, PDF).
+        /// </summary>
+        private const string ConversationHtmlScript = "(function(){ var ma = document.getElementById('messagesArea'); if (!ma) return ''; var c = ma.cloneNode(true); var botoes = c.querySelectorAll('.message-feedback'); for (var i = 0; i < botoes.length; i++) { botoes[i].parentNode.removeChild(botoes[i]); } var msgs = c.querySelectorAll('.chat-message.user, .chat-message.assistant'); var h = ''; for (var j = 0; j < msgs.length; j++) { h += msgs[j].outerHTML; } return h; })();";
 
         /// <summary>Conteúdo da última bolha do assistente.</summary>
         private const string LastAssistantHtmlScript = "(function(){ var msgs = document.querySelectorAll('.chat-message.assistant .message-content'); if (!msgs.length) return ''; return msgs[msgs.length - 1].innerHTML || ''; })();";

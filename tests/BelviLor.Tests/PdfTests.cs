@@ -3,15 +3,125 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using BelviLor;
 using BelviLor.Core.Utils;
 using BelviLor.UI;
 using Xunit;
 
 public class PdfTests
 {
+    private const string TituloDoDialogo = "Salvar como PDF";
+
+    /// <summary>Mode 0 against the stand-in: asks the question and gives the answer as the chat drew it.</summary>
+    private static ControlHost Perguntar(string pergunta, out string resposta)
+    {
+        var cliente = "cliente-" + Guid.NewGuid().ToString("N");
+        var host = new ControlHost(c =>
+        {
+            c.SetApiBaseUrl(StandIn.Url);
+            c.SetCustomerId(cliente);
+            c.SetOnvioToken("token-pdf");
+            c.SetUser("joao.silva");
+            c.SetMode(0);
+        });
+        host.Run(() => host.Control.InitializeConetion());
+        // A user types once the chat is open: the session is subscribed on the socket.
+        Assert.True(StandIn.WaitForLog("customer=" + cliente));
+        var sessao = StandIn.Log.Last(l => l.EndsWith("customer=" + cliente)).Split(' ')[3];
+        Assert.True(StandIn.WaitForLog("WS subscribe " + sessao));
+        host.Run(() => host.Control.SendMessageFromScript(pergunta));
+        // The control keeps its helper private; its history shows when the answer has been drawn.
+        var helper = (ChatUIHelper)typeof(AIController).GetField("_chatUIHelper", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Control);
+        Assert.True(ControlHost.Until(() => host.Run(() => helper.GetConversationHistory().Any(m => m.Item1 == "assistant"))));
+        resposta = Regex.Replace(host.Run(() => helper.GetConversationHistory().Last().Item2), @"\s+", " ").Trim();
+        return host;
+    }
+
+    /// <summary>
+    /// Answers the save dialog as a user would (Mono draws it as a form): types the path and
+    /// saves, or cancels when the path is null.
+    /// </summary>
+    private static void ResponderDialogo(ControlHost host, string caminho)
+    {
+        Form dialogo = null;
+        Assert.True(ControlHost.Until(() => (dialogo = host.Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == TituloDoDialogo))) != null));
+        host.Run(() =>
+        {
+            if (caminho == null)
+            {
+                ((Button)dialogo.CancelButton).PerformClick();
+                return;
+            }
+            dialogo.Controls.OfType<ComboBox>().First(c => c.Text.EndsWith(".pdf")).Text = caminho;
+            ((Button)dialogo.AcceptButton).PerformClick();
+        });
+    }
+
+    /// <summary>The text of the PDF once the file is completely written.</summary>
+    private static string TextoDoArquivo(string caminho)
+    {
+        byte[] pdf = null;
+        Assert.True(ControlHost.Until(() => File.Exists(caminho) && Encoding.ASCII.GetString(pdf = File.ReadAllBytes(caminho)).TrimEnd().EndsWith("%%EOF")));
+        File.Delete(caminho);
+        Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(pdf));
+        return TextoDoPdf(pdf);
+    }
+
+    private static string NovoCaminho()
+    {
+        return Path.Combine(Path.GetTempPath(), "pdf-" + Guid.NewGuid().ToString("N") + ".pdf");
+    }
+
+    [Fact]
+    public void Salvar_conversa_digitado_no_chat_grava_a_conversa_inteira()
+    {
+        var pergunta = "Qual o prazo da DCTF " + Guid.NewGuid().ToString("N").Substring(0, 6) + "?";
+        using (var host = Perguntar(pergunta, out string resposta))
+        {
+            var caminho = NovoCaminho();
+            // The page calls the control on the UI thread; the dialog keeps that call open.
+            host.Control.BeginInvoke(new Action(() => host.Control.SendMessageFromScript("Salvar conversa")));
+            ResponderDialogo(host, caminho);
+            var texto = TextoDoArquivo(caminho);
+            Assert.Contains(pergunta, texto);
+            Assert.Contains(resposta, texto);
+        }
+    }
+
+    [Fact]
+    public void Pdf_da_resposta_grava_so_a_ultima_resposta()
+    {
+        var pergunta = "Como calcular o FGTS " + Guid.NewGuid().ToString("N").Substring(0, 6) + "?";
+        using (var host = Perguntar(pergunta, out string resposta))
+        {
+            var caminho = NovoCaminho();
+            // Without a document the page's saveDiagnosticoPdf action cannot arrive; its handler is called instead.
+            var salvar = typeof(AIController).GetMethod("SaveSingleMessagePdf", BindingFlags.NonPublic | BindingFlags.Instance);
+            host.Control.BeginInvoke(new Action(() => salvar.Invoke(host.Control, null)));
+            ResponderDialogo(host, caminho);
+            Assert.Equal(resposta, TextoDoArquivo(caminho).Trim());
+        }
+    }
+
+    [Fact]
+    public void Dialogo_cancelado_nao_grava_nem_da_erro()
+    {
+        using (var host = new ControlHost())
+        {
+            var helper = new ChatUIHelper();
+            helper.InjectMessage(null, "user", "pergunta", false, true);
+            (bool, string)? resultado = null;
+            host.Control.BeginInvoke(new Action(() => resultado = ChatReportPdfExporter.TryExportLastReportToPdf(helper, null, typeof(ChatUIHelper).Assembly)));
+            ResponderDialogo(host, null);
+            Assert.True(ControlHost.Until(() => resultado != null));
+            Assert.Equal((false, (string)null), resultado.Value);
+        }
+    }
+
     /// <summary>With nothing to save, both exports give the error text and open no dialog.</summary>
     [Theory]
     [InlineData(false)]
