@@ -54,7 +54,6 @@ namespace BelviLor.UI
                 dialog.Title = "Salvar como PDF";
                 dialog.Filter = "PDF (*.pdf)|*.pdf";
                 dialog.DefaultExt = "pdf";
-                dialog.AddExtension = true;
                 dialog.FileName = fileName;
                 if (dialog.ShowDialog(webBrowser?.FindForm()) != DialogResult.OK || string.IsNullOrEmpty(dialog.FileName))
                 {
@@ -65,7 +64,7 @@ namespace BelviLor.UI
 
             try
             {
-                var css = EmbeddedResourceReader.Read(assembly ?? Assembly.GetExecutingAssembly(), PdfCssResource);
+                var css = EmbeddedResourceReader.Read(assembly, PdfCssResource);
                 var pdf = PdfReportGenerator.GeneratePdf(bodyHtml, css, wrapAsSingleMessage);
                 File.WriteAllBytes(fileName, pdf);
                 return (true, null);
