@@ -23,11 +23,10 @@ var urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5080";
 var storageHost = builder.Configuration["storage-host"];
 var storageCert = builder.Configuration["storage-cert"];
 bool comStorage = !string.IsNullOrEmpty(storageHost) && !string.IsNullOrEmpty(storageCert);
-if (comStorage && !PortaLivre(443))
-{
-    Console.WriteLine("storage off: 127.0.0.1:443 is in use");
-    comStorage = false;
-}
+// Another stand-in (a test run beside this one) may hold 443: it then hands this server's PUTs
+// over, by the port in the upload URL.
+bool escuta443 = comStorage && PortaLivre(443);
+int portaHttp = new Uri(urls.Split(';')[0]).Port;
 builder.WebHost.ConfigureKestrel(k =>
 {
     foreach (var u in urls.Split(';', StringSplitOptions.RemoveEmptyEntries))
@@ -38,7 +37,7 @@ builder.WebHost.ConfigureKestrel(k =>
         else
             k.ListenLocalhost(uri.Port);
     }
-    if (comStorage)
+    if (escuta443)
     {
         var cert = X509CertificateLoader.LoadPkcs12FromFile(storageCert, null);
         k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(cert));
@@ -186,7 +185,7 @@ app.MapPost("/session-file", async (HttpContext ctx) =>
     var a = new Arquivo { Id = Guid.NewGuid().ToString(), SessionId = sid, Name = nome, Type = Estado.Texto(corpo, "type_file") };
     estado.Arquivos[a.Id] = a;
     ctx.Items["extra"] = " file=" + a.Id;
-    return Results.Json(new { id = a.Id, presigned_url = "https://" + estado.StorageHost + "/" + sid + "/" + a.Id + "/" + Uri.EscapeDataString(nome) });
+    return Results.Json(new { id = a.Id, presigned_url = "https://" + estado.StorageHost + "/" + sid + "/" + a.Id + "/" + Uri.EscapeDataString(nome) + "?standin-port=" + portaHttp });
 });
 
 app.Map("/ws", async (HttpContext ctx) =>
@@ -237,7 +236,17 @@ if (comStorage)
         await ctx.Request.Body.CopyToAsync(ms);
         var bytes = ms.ToArray();
         if (!estado.Arquivos.TryGetValue(arquivo, out var a) || a.SessionId != sessao || a.Name != nome)
-            return Results.Text("AccessDenied", statusCode: 403);
+        {
+            var dono = ctx.Request.Query["standin-port"].ToString();
+            if (dono.Length == 0 || dono == portaHttp.ToString())
+                return Results.Text("AccessDenied", statusCode: 403);
+            using var repasse = new HttpRequestMessage(HttpMethod.Put, "http://127.0.0.1:" + dono + ctx.Request.Path + ctx.Request.QueryString);
+            repasse.Headers.Host = storageHost;
+            repasse.Content = new ByteArrayContent(bytes);
+            using var resposta = await new HttpClient().SendAsync(repasse);
+            ctx.Items["linha"] = "PUT storage " + sessao + "/" + arquivo + "/" + nome + " handed to " + dono + " " + (int)resposta.StatusCode;
+            return Results.Text(await resposta.Content.ReadAsStringAsync(), statusCode: (int)resposta.StatusCode);
+        }
         a.Bytes = bytes;
         var scan = Agente.TemEicar(bytes) ? "THREATS_FOUND" : "NO_THREATS_FOUND";
         ctx.Items["linha"] = "PUT storage " + sessao + "/" + arquivo + "/" + nome + " " + bytes.Length + " scan=" + scan;
@@ -311,7 +320,7 @@ if (builder.Configuration["exit-with-stdin"] == "true")
 }
 
 await app.StartAsync();
-Estado.Log("listening " + urls + (comStorage ? " storage https://" + storageHost : ""));
+Estado.Log("listening " + urls + (comStorage ? " storage https://" + storageHost + (escuta443 ? "" : " (443 held by another stand-in)") : ""));
 await app.WaitForShutdownAsync();
 
 static bool PortaLivre(int porta)
