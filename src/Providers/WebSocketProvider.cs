@@ -289,7 +289,8 @@ namespace BelviLor.Providers
             {
                 // A dropped connection, an abort or a cancel ends the loop like a close.
             }
-            if (!_disposed)
+            // A socket replaced by a reconnect closes quietly.
+            if (!_disposed && ReferenceEquals(socket, _socket))
             {
                 ConnectionStateChanged?.Invoke(this, new WebSocketConnectionEventArgs { IsConnected = false });
             }
