@@ -152,8 +152,9 @@ namespace BelviLor.Providers
                 socket.Dispose();
                 throw;
             }
-            _socket?.Dispose();
+            var anterior = _socket;
             _socket = socket;
+            anterior?.Dispose();
             _cts = cts;
             ConnectionStateChanged?.Invoke(this, new WebSocketConnectionEventArgs { IsConnected = true });
             _recepcao = Task.Run(() => ReceberAsync(socket, cts.Token));
