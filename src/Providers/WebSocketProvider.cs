@@ -152,8 +152,9 @@ namespace BelviLor.Providers
                 socket.Dispose();
                 throw;
             }
-            _socket?.Dispose();
+            var anterior = _socket;
             _socket = socket;
+            anterior?.Dispose();
             _cts = cts;
             ConnectionStateChanged?.Invoke(this, new WebSocketConnectionEventArgs { IsConnected = true });
             _recepcao = Task.Run(() => ReceberAsync(socket, cts.Token));
@@ -289,7 +290,8 @@ namespace BelviLor.Providers
             {
                 // A dropped connection, an abort or a cancel ends the loop like a close.
             }
-            if (!_disposed)
+            // A socket replaced by a reconnect closes quietly.
+            if (!_disposed && ReferenceEquals(socket, _socket))
             {
                 ConnectionStateChanged?.Invoke(this, new WebSocketConnectionEventArgs { IsConnected = false });
             }
