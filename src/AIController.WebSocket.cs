@@ -253,6 +253,10 @@ namespace BelviLor
                 if (isNewRequest)
                 {
                     _activeRequestIds.Add(e.RequestId);
+                    // Known from its first event (often a thinking step), so a cancel from here on
+                    // drops this reply and not the next one.
+                    _streamingState.CurrentStreamingId = e.RequestId;
+                    _streamingState.AccumulatedContent = string.Empty;
                 }
                 if (e.IsFinal && !string.IsNullOrEmpty(e.RequestId))
                 {
@@ -362,6 +366,7 @@ namespace BelviLor
                 {
                     var errorMessage = !string.IsNullOrEmpty(e.ErrorMessage) ? e.ErrorMessage : null;
                     _chatUIHelper.ShowServerErrorAndClose(webBrowser1, BuildErrorDetail(errorMessage), true);
+                    RestoreMessageToInput(_lastUserMessageSent);
                     _isSendingMessage = false;
                     _isAutoMessageSending = false;
                     UpdateButtonState();

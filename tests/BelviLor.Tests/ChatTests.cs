@@ -255,23 +255,25 @@ public class ChatTests
     }
 
     [Theory]
-    [InlineData(false, "r1")]
-    [InlineData(true, "r1")]
-    [InlineData(true, "R1")]
-    public void Cancelamento_DescartaSoAquelaResposta(bool depoisDoPrimeiroPedaco, string idDoFinal)
+    [InlineData(null, "r1")]
+    [InlineData("pedaço", "r1")]
+    [InlineData("pedaço", "R1")]
+    [InlineData("pensando", "r1")]
+    public void Cancelamento_DescartaSoAquelaResposta(string primeiroEvento, string idDoFinal)
     {
         using (var host = new ControlHost())
         {
             var receber = typeof(AIController).GetMethod("HandleWebSocketAgentResponse", BindingFlags.NonPublic | BindingFlags.Instance);
             Action<string, string, bool> evento = (id, texto, final) => receber.Invoke(host.Control, new object[]
             {
-                null, new AgentResponseEventArgs { RequestId = id, Status = "success", Content = texto, IsFinal = final }
+                null, new AgentResponseEventArgs { RequestId = id, Status = "success", Content = texto, IsFinal = final,
+                    IsThinking = texto == "pensando", Step = "knowledge_base_query" }
             });
             host.Run(() =>
             {
-                if (depoisDoPrimeiroPedaco)
+                if (primeiroEvento != null)
                 {
-                    evento("r1", "pedaço", false);
+                    evento("r1", primeiroEvento, false);
                 }
                 host.Control.CancelCurrentResponse();
                 evento("r1", "mais", false);

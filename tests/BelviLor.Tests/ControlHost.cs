@@ -7,44 +7,46 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Does what a COM host does: a form on its own UI thread with the control docked in it.
+/// Does what a COM host does: a form on the UI thread with the control docked in it.
 /// </summary>
 internal sealed class ControlHost : IDisposable
 {
-    private readonly Thread _thread;
+    /// <summary>
+    /// One UI thread for the whole run: Mono's WinForms hands the async continuations of every
+    /// form to a control made on the first UI thread, so a thread per host would stall later ones.
+    /// </summary>
+    private static readonly Lazy<Control> Ui = new Lazy<Control>(() =>
+    {
+        Control marshal = null;
+        var pronto = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            marshal = new Control();
+            marshal.CreateControl();
+            pronto.Set();
+            Application.Run();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        pronto.Wait();
+        return marshal;
+    });
+
     private Form _form;
 
     public AIController Control { get; private set; }
 
     public ControlHost(Action<AIController> configurar = null)
     {
-        var pronto = new ManualResetEventSlim();
-        Exception falha = null;
-        _thread = new Thread(() =>
+        Ui.Value.Invoke(new Action(() =>
         {
-            try
-            {
-                _form = new Form { Width = 500, Height = 700 };
-                Control = new AIController();
-                configurar?.Invoke(Control);
-                _form.Controls.Add(Control);
-                _form.Load += (s, e) => pronto.Set();
-                Application.Run(_form);
-            }
-            catch (Exception ex)
-            {
-                falha = ex;
-                pronto.Set();
-            }
-        });
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.IsBackground = true;
-        _thread.Start();
-        pronto.Wait(TimeSpan.FromSeconds(30));
-        if (falha != null)
-        {
-            throw new InvalidOperationException("host falhou", falha);
-        }
+            _form = new Form { Width = 500, Height = 700 };
+            Control = new AIController();
+            configurar?.Invoke(Control);
+            _form.Controls.Add(Control);
+            _form.Show();
+        }));
     }
 
     /// <summary>Runs on the UI thread, as the host's calls do.</summary>
@@ -77,11 +79,10 @@ internal sealed class ControlHost : IDisposable
     {
         try
         {
-            _form.Invoke(new Action(_form.Close));
+            Ui.Value.Invoke(new Action(_form.Close));
         }
         catch (Exception)
         {
         }
-        _thread.Join(5000);
     }
 }
