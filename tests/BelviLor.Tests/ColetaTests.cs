@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using BelviLor.Core;
 using BelviLor.Core.Coleta;
+using BelviLor.Core.Models;
 using BelviLor.Core.Vinculos;
 using BelviLor.UI;
 using Microsoft.Win32;
@@ -153,7 +154,186 @@ public class ColetaTests
         Assert.Equal("contas", File.ReadAllText(Path.Combine(pasta, "anexos", "contas.toon")));
     }
 
+    [Fact]
+    public void SalvarNoGolden_GravaCasoAnexosETraceEAtualizaAMesmaPasta()
+    {
+        var raiz = PastaTemporaria();
+        ComRegistro(Registry.LocalMachine, "coletaGoldenAI", "1", () =>
+        ComRegistro(Registry.CurrentUser, "coletaGoldenPastaAI", null, () =>
+        {
+            using (var host = Iniciar(0, out string sessao))
+            {
+                Perguntar(sessao, "meu cpf é 123.456.789-09");
+                var clicada = Perguntar(sessao, "segunda pergunta");
+                var ultima = Perguntar(sessao, "terceira pergunta");
+                ColetaGoldenSessoes.RegistrarOriginal(sessao, "nota?.txt", Encoding.UTF8.GetBytes("conteudo"));
+
+                host.Run(() => host.Control.SalvarNoGolden(clicada));
+                Salvar(host, "Boa", raiz);
+                var arquivo = Path.Combine(raiz, ColetaGoldenSessoes.PastaDaSessao("alia-chat", sessao, DateTime.Now), "caso.json");
+                Assert.True(ControlHost.Until(() => File.Exists(arquivo)));
+                var caso = JObject.Parse(File.ReadAllText(arquivo));
+                Assert.Equal(1, (int)caso["formato"]);
+                Assert.Equal(sessao, (string)caso["sessao"]);
+                Assert.Equal(1, (int)caso["turno_marcado"]);
+                Assert.Equal("boa", (string)caso["avaliacao"]);
+                Assert.Equal(3, caso["turnos"].Count());
+                Assert.Equal("meu cpf é ***.***.***-**", (string)caso["turnos"][0]["pergunta"]);
+                Assert.Equal(new[] { "nota?.txt" }, caso["anexos"].Values<string>());
+                var pasta = Path.GetDirectoryName(arquivo);
+                Assert.Equal("conteudo", File.ReadAllText(Path.Combine(pasta, "anexos", "nota_.txt")));
+                var trace = JObject.Parse(File.ReadAllText(Path.Combine(pasta, "trace.json")));
+                Assert.Equal(new int?[] { 0, 0, 1, 1, 2, 2 }, trace["mensagens"].Select(m => (int?)m["turno"]));
+                Assert.Equal(raiz, DominioAIEnvironment.ResolvePastaColetaGolden());
+
+                // Second save in the same conversation: the same folder, now the last answer marked.
+                host.Run(() => host.Control.SalvarNoGolden(ultima));
+                Salvar(host, "Ruim", null);
+                Assert.True(ControlHost.Until(() => (string)JObject.Parse(File.ReadAllText(arquivo))["avaliacao"] == "ruim"));
+                Assert.Equal(2, (int)JObject.Parse(File.ReadAllText(arquivo))["turno_marcado"]);
+                Assert.Single(Directory.GetDirectories(raiz));
+            }
+        }));
+    }
+
+    [Theory]
+    [InlineData(8, null, "Este modo do chat não entra na coleta do golden.")]
+    [InlineData(0, "#falha", "Não há nenhuma resposta concluída nesta conversa para salvar.")]
+    [InlineData(0, "", "Não foi possível ler a conversa no proxy: o proxy respondeu 401")]
+    public void SalvarNoGolden_AvisaENaoAbreOForm(int modo, string pergunta, string aviso)
+    {
+        ComRegistro(Registry.LocalMachine, "coletaGoldenAI", "1", () =>
+        {
+            using (var host = Iniciar(modo, out string sessao))
+            {
+                if (!string.IsNullOrEmpty(pergunta))
+                {
+                    Perguntar(sessao, pergunta);
+                }
+                else if (pergunta != null)
+                {
+                    // A new provider that never exchanged the token: the proxy refuses the read.
+                    host.Run(() => host.Control.SetConfig(new AIChatConfig { ApiBaseUrl = StandIn.Url, CustomerId = "c" }));
+                }
+
+                host.Run(() => host.Control.SalvarNoGolden("qualquer"));
+                var mensagem = Esperar(host, f => f.Text == "Salvar no golden" && !(f is ColetaGoldenForm));
+                var texto = host.Run(() => TextoDaMensagem(mensagem));
+                host.Run(() => mensagem.Close());
+
+                Assert.StartsWith(aviso, texto);
+                Assert.False(ControlHost.Until(() => host.Run(() => Application.OpenForms.OfType<ColetaGoldenForm>().Any()), 1000));
+            }
+        });
+    }
+
+    [Fact]
+    public void ClearSession_EsqueceOsOriginaisDaSessao()
+    {
+        using (var host = Iniciar(0, out string sessao))
+        {
+            ColetaGoldenSessoes.RegistrarOriginal(sessao, "a.txt", new byte[] { 1 });
+
+            host.Run(() => host.Control.ClearSession());
+
+            Assert.Empty(ColetaGoldenSessoes.OriginaisRegistrados(sessao));
+        }
+    }
+
     // ---- helpers -------------------------------------------------------------------------
+    /// <summary>Starts the control in a mode against the stand-in; in a chat mode waits for its session.</summary>
+    private static ControlHost Iniciar(int modo, out string sessao)
+    {
+        var cliente = "coleta-" + Guid.NewGuid().ToString("N");
+        var host = new ControlHost(c =>
+        {
+            c.SetApiBaseUrl(StandIn.Url);
+            c.SetCustomerId(cliente);
+            c.SetOnvioToken("token-coleta");
+            c.SetMode(modo);
+        });
+        host.Run(() =>
+        {
+            // Mono posts every WinForms await continuation to one static control made on the
+            // first UI thread of the process, which is gone once its host closed: point it here.
+            var postagem = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            postagem?.SetValue(null, host.Control);
+            host.Control.InitializeConetion();
+        });
+        sessao = null;
+        if (modo == 0)
+        {
+            Assert.True(StandIn.WaitForLog("customer=" + cliente));
+            sessao = StandIn.Log.First(l => l.EndsWith("customer=" + cliente)).Split(' ')[3].Substring("session=".Length);
+        }
+        return host;
+    }
+
+    /// <summary>One question and answer held by the stand-in; returns the AGENT message id (null on failure).</summary>
+    private static string Perguntar(string sessao, string pergunta)
+    {
+        using (var http = new HttpClient())
+        {
+            var token = (string)Post(http, "/auth/partner-token", new JObject { ["partner_hash"] = "h" }, "UDSLongToken t")["token"];
+            Post(http, "/message", new JObject { ["id"] = sessao, ["sender"] = "CLIENT", ["content"] = pergunta, ["status"] = "PENDING" }, "Bearer " + token);
+            return (string)Post(http, "/agent/" + sessao + "/invoke", new JObject { ["prompt"] = pergunta, ["files"] = new JArray() }, "Bearer " + token)["message_id"];
+        }
+    }
+
+    private static JObject Post(HttpClient http, string caminho, JObject corpo, string autorizacao)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Post, StandIn.Url + caminho)
+        {
+            Content = new StringContent(corpo.ToString(), Encoding.UTF8, "application/json"),
+        };
+        req.Headers.TryAddWithoutValidation("Authorization", autorizacao);
+        return JObject.Parse(http.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+    }
+
+    /// <summary>Answers the open collection form as a user: rating, folder (when given), Save; then closes it.</summary>
+    private static void Salvar(ControlHost host, string avaliacao, string pasta)
+    {
+        var form = Esperar(host, f => f is ColetaGoldenForm);
+        host.Run(() =>
+        {
+            Controles(form).OfType<RadioButton>().First(r => r.Text == avaliacao).Checked = true;
+            if (pasta != null)
+            {
+                Controles(form).OfType<TextBox>().First(t => t.ReadOnly && !t.Multiline).Text = pasta;
+            }
+            Controles(form).OfType<Button>().First(b => b.Text == "Salvar").PerformClick();
+        });
+        Assert.True(ControlHost.Until(() => host.Run(() => Controles(form).OfType<Button>().Any(b => b.Text == "Fechar" && b.Enabled))));
+        host.Run(() => form.Close());
+        Assert.True(ControlHost.Until(() => host.Run(() => !Application.OpenForms.OfType<ColetaGoldenForm>().Any())));
+    }
+
+    private static Form Esperar(ControlHost host, Func<Form, bool> condicao)
+    {
+        Form achado = null;
+        Assert.True(ControlHost.Until(() => (achado = host.Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(condicao))) != null));
+        return achado;
+    }
+
+    private static IEnumerable<Control> Controles(Control raiz)
+    {
+        foreach (Control c in raiz.Controls)
+        {
+            yield return c;
+            foreach (var filho in Controles(c)) { yield return filho; }
+        }
+    }
+
+    /// <summary>The message box's text: Mono draws it from a private field rather than a label.</summary>
+    private static string TextoDaMensagem(Form caixa)
+    {
+        return string.Join("\n", caixa.GetType()
+            .GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(caixa) as string)
+            .Where(t => !string.IsNullOrEmpty(t) && t != caixa.Text));
+    }
+
 
     private static JObject Msg(string id, string remetente, string status, string texto, string quando)
     {
@@ -174,18 +354,27 @@ public class ColetaTests
     /// <summary>Runs with a registry value set (null: removed), then puts the old one back.</summary>
     private static void ComRegistro(RegistryKey raiz, string nome, string valor, Action acao)
     {
+        object antes;
         using (var chave = raiz.CreateSubKey(Chave))
         {
-            var antes = chave.GetValue(nome);
-            try
-            {
-                if (valor == null) { chave.DeleteValue(nome, false); } else { chave.SetValue(nome, valor); }
-                acao();
-            }
-            finally
-            {
-                if (antes == null) { chave.DeleteValue(nome, false); } else { chave.SetValue(nome, antes); }
-            }
+            antes = chave.GetValue(nome);
+        }
+        try
+        {
+            Gravar(raiz, nome, valor);
+            acao();
+        }
+        finally
+        {
+            Gravar(raiz, nome, antes);
+        }
+    }
+
+    private static void Gravar(RegistryKey raiz, string nome, object valor)
+    {
+        using (var chave = raiz.CreateSubKey(Chave))
+        {
+            if (valor == null) { chave.DeleteValue(nome, false); } else { chave.SetValue(nome, valor); }
         }
     }
 }
