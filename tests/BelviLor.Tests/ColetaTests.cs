@@ -241,6 +241,7 @@ public class ColetaTests
     }
 
     // ---- helpers -------------------------------------------------------------------------
+
     /// <summary>Starts the control in a mode against the stand-in; in a chat mode waits for its session.</summary>
     private static ControlHost Iniciar(int modo, out string sessao)
     {
