@@ -22,7 +22,7 @@ namespace BelviLor.UI
     }
 
     /// <summary>
-    /// Mostra o front-end de análise (remoto, em {raiz}/analytics/) num WebBrowser dentro do painel;
+    /// Mostra o front-end de análise (remoto, em {raiz}/analytics/index.html) num WebBrowser dentro do painel;
     /// a página fala com o controle pela AnalyticsPbBridge (window.external).
     /// </summary>
     public class AnalyticsPbHost : IDisposable
@@ -100,7 +100,7 @@ namespace BelviLor.UI
             _modelo = DominioAIEnvironment.ResolveEscolherModelo() ? EscolhaDeModeloForm.Escolher(_panel.FindForm()) : null;
 
             _panel.Visible = true;
-            _browser.Navigate(_raizUrl + "/analytics/");
+            _browser.Navigate(_raizUrl + "/analytics/index.html");
         }
 
         /// <summary>Entrega o relatório ao front-end (modo 4 do AttachFromPath).</summary>
