@@ -413,9 +413,9 @@ namespace BelviLor
         }
 
         /// <summary>
-        /// Copies the config and rebuilds the helper, the page (only when personalization or the
-        /// analytics host is involved) and the providers. The order matters: the helper needs
-        /// _config, and the provider after it needs the helper.
+        /// Copies the config and rebuilds the helper, the providers and the page (only when
+        /// personalization or the analytics host is involved). The order matters: the helper needs
+        /// _config, the provider after it needs the helper, and the analytics start needs the provider.
         /// </summary>
         public void SetConfig(AIChatConfig config)
         {
@@ -447,6 +447,7 @@ namespace BelviLor
             }
 
             InitializeChatUIHelper();
+            InitializeChatProvider();
 
             bool analyticsHost = ChatPersonalization.IsStyleWithAnalyticsPbHost(_config.ChatUIStyle);
             if (newHasPersonalization || currentHasPersonalization || analyticsHost)
@@ -454,7 +455,6 @@ namespace BelviLor
                 InvokeOnUIThread(() => LoadChatPage());
             }
 
-            InitializeChatProvider();
             UpdateButtonState();
         }
 

@@ -47,7 +47,6 @@ namespace BelviLor.UI
             {
                 Dock = DockStyle.Fill,
                 ScriptErrorsSuppressed = true,
-                IsWebBrowserContextMenuEnabled = false,
                 ObjectForScripting = new AnalyticsPbBridge(this),
             };
             _panel.Controls.Add(_browser);
@@ -107,6 +106,12 @@ namespace BelviLor.UI
         public void AbrirArquivo(string caminho)
         {
             ArquivoAberto = caminho;
+            // The attach flow may call from a worker thread; the page is touched on the UI thread.
+            if (_browser.InvokeRequired)
+            {
+                _browser.BeginInvoke(new Action(() => AbrirArquivo(caminho)));
+                return;
+            }
             if (_browser.Document != null)
             {
                 _browser.Document.InvokeScript("analyticsAbrirArquivo", new object[] { caminho });
