@@ -253,15 +253,7 @@ public class ColetaTests
             c.SetOnvioToken("token-coleta");
             c.SetMode(modo);
         });
-        host.Run(() =>
-        {
-            // Mono posts every WinForms await continuation to one static control made on the
-            // first UI thread of the process, which is gone once its host closed: point it here.
-            var postagem = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",
-                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-            postagem?.SetValue(null, host.Control);
-            host.Control.InitializeConetion();
-        });
+        host.Run(() => host.Control.InitializeConetion());
         sessao = null;
         if (modo == 0)
         {
