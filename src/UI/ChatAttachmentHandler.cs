@@ -181,13 +181,15 @@ namespace BelviLor.UI
             {
                 _context.SetSessionFileUrls(urls);
             }
-            _context.InvokeOnUI(HideUploadIndicatorAndUpdateButton);
-            if (enviarMensagemInicial)
+            if (!enviarMensagemInicial)
             {
-                var nomes = string.Join(", ", caminhos.Select(Path.GetFileName));
-                var mensagem = _context.ChatUIHelper?.GetAutoInitialMessage(_context.Config?.Submode, nomes);
-                _context.SendInitialMessageSilently(mensagem, urls);
+                _context.InvokeOnUI(HideUploadIndicatorAndUpdateButton);
+                return;
             }
+            // The upload status stays until the reply completes (the control hides it then).
+            _context.InvokeOnUI(() => MostrarStatusDoUpload(FasesDoUpload[2], true));
+            var nomes = string.Join(", ", caminhos.Select(Path.GetFileName));
+            _context.SendInitialMessageSilently(_context.ChatUIHelper?.GetAutoInitialMessage(_context.Config?.Submode, nomes), urls);
         }
 
         /// <summary>
@@ -228,7 +230,7 @@ namespace BelviLor.UI
                 var erro = AutoAttachMultiFileRunner.ErroDoUpload(upload);
                 if (erro == null)
                 {
-                    _context.InvokeOnUI(() => _context.ChatUIHelper?.SetTypingIndicatorText(_context.WebBrowser, FasesDoUpload[1]));
+                    _context.InvokeOnUI(() => MostrarStatusDoUpload(FasesDoUpload[1], true));
                     erro = AutoAttachMultiFileRunner.ErroDaVerificacao(
                         await _context.WaitForFileScanAsync(upload.FileId ?? upload.FileUrl, 300000).ConfigureAwait(false));
                 }
@@ -259,8 +261,8 @@ namespace BelviLor.UI
         }
 
         /// <summary>
-        /// Steps the indicator through the upload phases in the modes that show the upload status;
-        /// ends at once when there is no page.
+        /// Steps the upload status through the later phases, about 1.5 s apart, in the modes that
+        /// show it; stops when there is no page or the status was hidden.
         /// </summary>
         public async Task RunUploadStatusPhasesAsync(ChatUIStyle style)
         {
@@ -268,22 +270,21 @@ namespace BelviLor.UI
             {
                 return;
             }
-            foreach (var fase in FasesDoUpload)
+            for (int i = 1; i < FasesDoUpload.Length; i++)
             {
-                bool mostrou = false;
-                _context.InvokeOnUI(() =>
-                {
-                    if (DocumentoDisponivel())
-                    {
-                        _context.ChatUIHelper?.SetTypingIndicatorText(_context.WebBrowser, fase);
-                        mostrou = true;
-                    }
-                });
-                if (!mostrou)
+                var fase = FasesDoUpload[i];
+                bool ativo = false;
+                _context.InvokeOnUI(() => ativo = DocumentoDisponivel());
+                if (!ativo)
                 {
                     return;
                 }
                 await Task.Delay(1500).ConfigureAwait(false);
+                _context.InvokeOnUI(() => ativo = MostrarStatusDoUpload(fase, false));
+                if (!ativo)
+                {
+                    return;
+                }
             }
         }
 
@@ -383,12 +384,11 @@ namespace BelviLor.UI
         public void ClearAttachedFileAndShowUploadIndicator(string phase1Text)
         {
             _context.SetLastUploadedFileUrl(null);
-            _context.ChatUIHelper?.ShowTypingIndicator(_context.WebBrowser, phase1Text);
+            MostrarStatusDoUpload(phase1Text, true);
         }
 
         public void HideUploadIndicatorAndUpdateButton()
         {
-            _context.ChatUIHelper?.HideTypingIndicator(_context.WebBrowser);
             _context.ChatUIHelper?.HideUploadStatusIndicator(_context.WebBrowser);
             _context.UpdateButtonState();
         }
@@ -444,6 +444,30 @@ namespace BelviLor.UI
         private static string[] SepararCaminhos(string caminhos)
         {
             return (caminhos ?? string.Empty).Split('|').Select(c => c.Trim()).Where(c => c.Length > 0).ToArray();
+        }
+
+        /// <summary>
+        /// Writes the text on the page's upload status (class upload-status, which
+        /// HideUploadStatusIndicator removes), creating it only when criar. False when it is not there.
+        /// </summary>
+        private bool MostrarStatusDoUpload(string texto, bool criar)
+        {
+            if (!DocumentoDisponivel())
+            {
+                return false;
+            }
+            var script = "(function(){ var a = document.getElementById('messagesArea'); if (!a) return 'nao'; " +
+                "var s = a.querySelector('.upload-status'); if (!s) { if (!" + (criar ? "true" : "false") + ") return 'nao'; " +
+                "s = document.createElement('div'); s.className = 'upload-status'; a.appendChild(s); } " +
+                "s.innerText = " + ChatUIHelper.LiteralJs(texto) + "; return 'sim'; })();";
+            try
+            {
+                return _context.WebBrowser.Document.InvokeScript("eval", new object[] { script }) as string == "sim";
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         private bool DocumentoDisponivel()

@@ -62,7 +62,6 @@ namespace BelviLor.UI
             {
                 return false;
             }
-            ShowTypingIndicator(webBrowser, "Carregando os dados do dashboard");
             abrirComArquivos(linhas);
             return true;
         }
@@ -77,7 +76,6 @@ namespace BelviLor.UI
             {
                 return false;
             }
-            ShowTypingIndicator(webBrowser, "Carregando os dados do dashboard");
             abrirComArquivos(caminhos.Select(c => c.ToString().Trim()).Where(c => c.Length > 0).ToArray());
             return true;
         }
