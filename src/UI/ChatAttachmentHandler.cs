@@ -150,6 +150,7 @@ namespace BelviLor.UI
             var estilo = ChatUIStyle;
             if (ChatPersonalization.IsStyleWithAnalyticsPbHost(estilo))
             {
+                // Modo 4: o AnalyticsPbHost não tem membro que receba o arquivo.
                 return;
             }
             if (ChatPersonalization.IsStyleWithAnexarQuestionarResponderAutomatico(estilo) || ChatPersonalization.IsStyleComVinculoHeadless(estilo))
