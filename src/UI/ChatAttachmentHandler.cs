@@ -150,7 +150,8 @@ namespace BelviLor.UI
             var estilo = ChatUIStyle;
             if (ChatPersonalization.IsStyleWithAnalyticsPbHost(estilo))
             {
-                // Modo 4: o AnalyticsPbHost não tem membro que receba o arquivo.
+                // Modo 4: o relatório vai para o front-end do AnalyticsPbHost.
+                _context.AnalyticsPbHost?.AbrirArquivo(caminhos[0]);
                 return;
             }
             if (ChatPersonalization.IsStyleWithAnexarQuestionarResponderAutomatico(estilo) || ChatPersonalization.IsStyleComVinculoHeadless(estilo))

@@ -213,14 +213,20 @@ public class AnalyticsTests
     }
 
     [Fact]
-    public void AbrirArquivo_ChegaAoFrontEnd()
+    public void AttachFromPathAntesDoStart_EntregaORelatorioAoFrontEnd()
     {
-        using (var painel = new Panel())
-        using (var analytics = new AnalyticsPbHost(painel))
+        using (var host = new ControlHost(c =>
         {
-            var ponte = (AnalyticsPbBridge)painel.Controls.OfType<WebBrowser>().Single().ObjectForScripting;
-            analytics.AbrirArquivo("/tmp/relatorio.pdf");
-            Assert.Equal("/tmp/relatorio.pdf", ponte.ArquivoAberto());
+            c.SetMode(4);
+            c.SetApiBaseUrl(StandIn.Url);
+            c.SetCustomerId("cliente-analytics");
+            c.SetOnvioToken("token-analytics");
+            c.AttachFromPath("/tmp/relatorio.pdf");
+        }))
+        {
+            host.Run(() => host.Control.InitializeConetion());
+            var ponte = Ponte(host);
+            Assert.True(ControlHost.Until(() => ponte.ArquivoAberto() == "/tmp/relatorio.pdf"));
         }
     }
 
