@@ -17,7 +17,7 @@ static class Agente
         prompt ??= "";
         if (prompt.Contains(Knob))
             return null;
-        var sb = new StringBuilder("Você perguntou: " + prompt);
+        var sb = new StringBuilder("Você perguntou: \"" + prompt + "\".");
         if (arquivos.Count > 0)
             sb.Append("\nArquivos: " + string.Join(", ", arquivos));
         foreach (Match bloco in Regex.Matches(prompt, "```[\\s\\S]*?```"))

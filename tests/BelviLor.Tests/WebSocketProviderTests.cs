@@ -53,7 +53,7 @@ public class WebSocketProviderTests
             Assert.Equal(Enumerable.Range(0, pedacos.Count), pedacos.Select(e => e.ChunkIndex.Value));
             Assert.Equal("success", final.Status);
             Assert.Equal(string.Concat(pedacos.Select(e => e.Content)), final.Content);
-            Assert.Equal("Você perguntou: some ```1+1```\n\n```1+1```", final.Content);
+            Assert.Equal("Você perguntou: \"some ```1+1```\".\n\n```1+1```", final.Content);
             Assert.NotNull(final.MessageId);
             Assert.Equal(2, final.InputTokens);
             Assert.Single(eventos.Select(e => e.RequestId).Distinct());
