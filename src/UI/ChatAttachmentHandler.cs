@@ -396,8 +396,8 @@ namespace BelviLor.UI
         }
 
         /// <summary>
-        /// Resets the UI and shows the failure in the chat; without a page it goes to the host's
-        /// OnChatLoadError instead of a message box, unless omitMessageBoxFallback.
+        /// Resets the UI and shows the failure in the chat; without a page in a message box, unless
+        /// omitMessageBoxFallback.
         /// limparSugestoes drops the files the next question would carry.
         /// </summary>
         public void InvokeUploadFailureAndResetUI(bool limparSugestoes, bool omitMessageBoxFallback = false)
@@ -418,7 +418,7 @@ namespace BelviLor.UI
                 }
                 else if (!omitMessageBoxFallback)
                 {
-                    (_context as AIController)?.ChatLoadError(mensagem);
+                    MessageBox.Show(mensagem, "Anexar arquivo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             });
         }

@@ -74,15 +74,16 @@ public class AttachTests
     [Fact]
     public void ArquivoComAmeacaRecusado()
     {
-        var erros = new List<string>();
-        using (var host = NovoHost(0, "cli-anexo-ameaca", c => c.OnChatLoadError += erros.Add))
+        using (var host = NovoHost(0, "cli-anexo-ameaca"))
         {
             host.Run(() => host.Control.InitializeConetion());
             var sessao = SessaoDoCliente("cli-anexo-ameaca");
 
             host.Run(() => host.Control.AttachFromPath(Arquivo("ameaca.txt", Eicar)));
 
-            Assert.True(ControlHost.Until(() => erros.Contains(ErroMensagens.ArquivoFalhaSeguranca)));
+            var caixa = host.Esperar(f => f.Text == "Anexar arquivo");
+            Assert.Contains(ErroMensagens.ArquivoFalhaSeguranca, host.Run(() => ControlHost.TextoDaMensagem(caixa)));
+            host.Run(() => caixa.Close());
             Assert.Contains(StandIn.Log, l => l.Contains("PUT storage " + sessao + "/") && l.Contains("scan=THREATS_FOUND"));
         }
     }

@@ -217,8 +217,8 @@ public class ColetaTests
                 }
 
                 host.Run(() => host.Control.SalvarNoGolden("qualquer"));
-                var mensagem = Esperar(host, f => f.Text == "Salvar no golden" && !(f is ColetaGoldenForm));
-                var texto = host.Run(() => TextoDaMensagem(mensagem));
+                var mensagem = host.Esperar(f => f.Text == "Salvar no golden" && !(f is ColetaGoldenForm));
+                var texto = host.Run(() => ControlHost.TextoDaMensagem(mensagem));
                 host.Run(() => mensagem.Close());
 
                 Assert.StartsWith(aviso, texto);
@@ -287,7 +287,7 @@ public class ColetaTests
     /// <summary>Answers the open collection form as a user: rating, folder (when given), Save; then closes it.</summary>
     private static void Salvar(ControlHost host, string avaliacao, string pasta)
     {
-        var form = Esperar(host, f => f is ColetaGoldenForm);
+        var form = host.Esperar(f => f is ColetaGoldenForm);
         host.Run(() =>
         {
             Controles(form).OfType<RadioButton>().First(r => r.Text == avaliacao).Checked = true;
@@ -302,13 +302,6 @@ public class ColetaTests
         Assert.True(ControlHost.Until(() => host.Run(() => !Application.OpenForms.OfType<ColetaGoldenForm>().Any())));
     }
 
-    private static Form Esperar(ControlHost host, Func<Form, bool> condicao)
-    {
-        Form achado = null;
-        Assert.True(ControlHost.Until(() => (achado = host.Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(condicao))) != null));
-        return achado;
-    }
-
     private static IEnumerable<Control> Controles(Control raiz)
     {
         foreach (Control c in raiz.Controls)
@@ -318,14 +311,6 @@ public class ColetaTests
         }
     }
 
-    /// <summary>The message box's text: Mono draws it from a private field rather than a label.</summary>
-    private static string TextoDaMensagem(Form caixa)
-    {
-        return string.Join("\n", caixa.GetType()
-            .GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(caixa) as string)
-            .Where(t => !string.IsNullOrEmpty(t) && t != caixa.Text));
-    }
 
 
     private static JObject Msg(string id, string remetente, string status, string texto, string quando)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using BelviLor;
@@ -73,6 +74,23 @@ internal sealed class ControlHost : IDisposable
             Thread.Sleep(50);
         }
         return condicao();
+    }
+
+    /// <summary>Waits for a window the control opened (a dialog or a message box) and returns it.</summary>
+    public Form Esperar(Func<Form, bool> condicao)
+    {
+        Form achado = null;
+        Assert.True(Until(() => (achado = Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(condicao))) != null));
+        return achado;
+    }
+
+    /// <summary>The message box's text: Mono draws it from a private field rather than a label.</summary>
+    public static string TextoDaMensagem(Form caixa)
+    {
+        return string.Join("\n", caixa.GetType()
+            .GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(caixa) as string)
+            .Where(t => !string.IsNullOrEmpty(t) && t != caixa.Text));
     }
 
     public void Dispose()
