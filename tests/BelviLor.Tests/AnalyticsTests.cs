@@ -200,8 +200,8 @@ public class AnalyticsTests
     [Fact]
     public void Modelos_SalvarListarApagar()
     {
-        using (var painel = new Panel())
-        using (var analytics = new AnalyticsPbHost(painel))
+        using (var painel = ControlHost.NaTela(() => new Panel()))
+        using (var analytics = ControlHost.NaTela(() => new AnalyticsPbHost(painel)))
         {
             var ponte = (AnalyticsPbBridge)painel.Controls.OfType<WebBrowser>().Single().ObjectForScripting;
             var id = "teste-" + Guid.NewGuid().ToString("N");

@@ -36,12 +36,12 @@ public class AttachTests
     }
 
     /// <summary>The session the control opened for this customer, once its socket subscribed.</summary>
-    private static string SessaoDoCliente(string cliente)
+    private static string SessaoDoCliente(ControlHost host, string cliente)
     {
         Assert.True(StandIn.WaitForLog("customer=" + cliente));
         var linha = StandIn.Log.First(l => l.Contains("customer=" + cliente));
         var sessao = Regex.Match(linha, "session=(\\S+)").Groups[1].Value;
-        Assert.True(StandIn.WaitForLog("WS subscribe session=" + sessao));
+        host.EsperarConectado(sessao);
         return sessao;
     }
 
@@ -58,7 +58,7 @@ public class AttachTests
         using (var host = NovoHost(0, "cli-anexo-limpo"))
         {
             host.Run(() => host.Control.InitializeConetion());
-            var sessao = SessaoDoCliente("cli-anexo-limpo");
+            var sessao = SessaoDoCliente(host, "cli-anexo-limpo");
             var caminho = Arquivo("anexo-limpo.txt", "saldo de 2025");
 
             host.Run(() => host.Control.AttachFromPath(caminho));
@@ -77,7 +77,7 @@ public class AttachTests
         using (var host = NovoHost(0, "cli-anexo-ameaca"))
         {
             host.Run(() => host.Control.InitializeConetion());
-            var sessao = SessaoDoCliente("cli-anexo-ameaca");
+            var sessao = SessaoDoCliente(host, "cli-anexo-ameaca");
 
             host.Run(() => host.Control.AttachFromPath(Arquivo("ameaca.txt", Eicar)));
 
@@ -141,7 +141,7 @@ public class AttachTests
             c => c.OnValidateContent += pergunta => c.NotifyValidationResult(caminho)))
         {
             host.Run(() => host.Control.InitializeConetion());
-            SessaoDoCliente("cli-anexo-dashboard");
+            SessaoDoCliente(host, "cli-anexo-dashboard");
             var c = host.Control;
 
             var contexto = (IChatAttachmentContext)c;

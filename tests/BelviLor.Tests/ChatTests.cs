@@ -37,7 +37,7 @@ public class ChatTests
         cliente = "cliente-" + Guid.NewGuid().ToString("N");
         var host = Iniciar(0, cliente);
         sessao = SessaoDoCliente(cliente, 1);
-        Assert.True(StandIn.WaitForLog("WS subscribe session=" + sessao));
+        host.EsperarConectado(sessao);
         return host;
     }
 
@@ -120,7 +120,7 @@ public class ChatTests
         {
             if (modo == 0)
             {
-                Assert.True(StandIn.WaitForLog("WS subscribe session=" + SessaoDoCliente(cliente, 1)));
+                host.EsperarConectado(SessaoDoCliente(cliente, 1));
             }
             Perguntar(host, "isto #falha");
             var sessao = SessaoDoCliente(cliente, 1);
@@ -303,7 +303,7 @@ public class ChatTests
     public void SemDocumento_NadaQuebraEOHistoricoEGravado()
     {
         var helper = new ChatUIHelperRubricas();
-        foreach (var navegador in new[] { null, new WebBrowser() })
+        foreach (var navegador in new[] { null, ControlHost.NaTela(() => new WebBrowser()) })
         {
             helper.InjectMessage(navegador, "user", "pergunta", false, true);
             helper.ShowTypingIndicator(navegador, "Pensando");

@@ -36,6 +36,15 @@ internal sealed class ControlHost : IDisposable
 
     private Form _form;
 
+    /// <summary>
+    /// Makes a control on the UI thread: Mono ties the WinForms synchronization context to the
+    /// thread that made the first control, so none may be made on a test's own thread.
+    /// </summary>
+    public static T NaTela<T>(Func<T> criar)
+    {
+        return (T)Ui.Value.Invoke(criar);
+    }
+
     public AIController Control { get; private set; }
 
     public ControlHost(Action<AIController> configurar = null)
@@ -76,11 +85,24 @@ internal sealed class ControlHost : IDisposable
         return condicao();
     }
 
+    /// <summary>
+    /// Waits until the stand-in saw the session's subscription and the control closed its
+    /// connect: a question sent before that is dropped as a second send.
+    /// </summary>
+    public void EsperarConectado(string sessao)
+    {
+        Assert.True(StandIn.WaitForLog("WS subscribe session=" + sessao));
+        Func<string, bool> campo = nome => (bool)typeof(AIController)
+            .GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Control);
+        Assert.True(Until(() => Run(() => !campo("_webSocketConnecting") && !campo("_waitingWebSocketConnection"))));
+    }
+
     /// <summary>Waits for a window the control opened (a dialog or a message box) and returns it.</summary>
     public Form Esperar(Func<Form, bool> condicao)
     {
         Form achado = null;
-        Assert.True(Until(() => (achado = Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(condicao))) != null));
+        Assert.True(Until(() => (achado = Run(() => Application.OpenForms.Cast<Form>().FirstOrDefault(condicao))) != null),
+            "abertas: " + Run(() => string.Join(" | ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Text + ":" + TextoDaMensagem(f)))));
         return achado;
     }
 

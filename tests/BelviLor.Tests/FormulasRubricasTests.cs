@@ -129,7 +129,7 @@ public class FormulasRubricasTests
     public void Rubricas_ListaDeSemelhantesVemDoResultadoDoHost()
     {
         var helper = new ChatUIHelperRubricas();
-        helper.TryHandleRubricaValidationResult(new WebBrowser(), JObject.Parse(
+        helper.TryHandleRubricaValidationResult(ControlHost.NaTela(() => new WebBrowser()), JObject.Parse(
             "{\"validated\":true,\"quantidade\":2,\"rubricas\":[" + Rubrica + ",{\"codigo\":102,\"descricao\":\"Adicional <noturno>\"}]}"));
 
         var html = ChatUIHelperRubricas.BuildAssistantContentForListarRubricas(ChatStyleRubricas.RenderRubricasList(helper.GetLastRubricasSimilaresJson()));
@@ -160,7 +160,7 @@ public class FormulasRubricasTests
     {
         ChatUIHelper helper = modoRubricas ? new ChatUIHelperRubricas() : (ChatUIHelper)new ChatUIHelperFormulas();
 
-        var r = helper.TryHandleRubricaValidationResult(new WebBrowser(), JObject.Parse(resultado));
+        var r = helper.TryHandleRubricaValidationResult(ControlHost.NaTela(() => new WebBrowser()), JObject.Parse(resultado));
 
         Assert.Equal((tratado, aviso, aplicar), (r.Handled, r.SetFormulaWarning, r.CallApply));
         Assert.Equal(aplicar, helper.GetRubricaCadastroPendente());

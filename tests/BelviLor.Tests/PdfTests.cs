@@ -32,7 +32,7 @@ public class PdfTests
         // A user types once the chat is open: the session is subscribed on the socket.
         Assert.True(StandIn.WaitForLog("customer=" + cliente));
         var sessao = StandIn.Log.Last(l => l.EndsWith("customer=" + cliente)).Split(' ')[3];
-        Assert.True(StandIn.WaitForLog("WS subscribe " + sessao));
+        host.EsperarConectado(sessao.Substring("session=".Length));
         host.Run(() => host.Control.SendMessageFromScript(pergunta));
         // The control keeps its helper private; its history shows when the answer has been drawn.
         var helper = (ChatUIHelper)typeof(AIController).GetField("_chatUIHelper", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Control);
