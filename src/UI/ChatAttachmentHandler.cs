@@ -175,14 +175,9 @@ namespace BelviLor.UI
             {
                 return;
             }
-            if (urls.Length == 1)
-            {
-                _context.SetLastUploadedFileUrl(urls[0]);
-            }
-            else
-            {
-                _context.SetSessionFileUrls(urls);
-            }
+            // One file or several: each replaces what an earlier attach left for the next questions.
+            _context.SetLastUploadedFileUrl(urls.Length == 1 ? urls[0] : null);
+            _context.SetSessionFileUrls(urls.Length == 1 ? null : urls);
             if (!enviarMensagemInicial)
             {
                 _context.InvokeOnUI(HideUploadIndicatorAndUpdateButton);

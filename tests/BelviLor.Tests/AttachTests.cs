@@ -58,12 +58,20 @@ public class AttachTests
         using (var host = NovoHost(0, "cli-anexo-limpo"))
         {
             host.Run(() => host.Control.InitializeConetion());
-            var sessao = SessaoDoCliente(host, "cli-anexo-limpo");
+            SessaoDoCliente(host, "cli-anexo-limpo");
+            var dois = Arquivo("anexo-receitas.txt", "receitas") + "|" + Arquivo("anexo-folha.txt", "folha");
             var caminho = Arquivo("anexo-limpo.txt", "saldo de 2025");
 
-            host.Run(() => host.Control.AttachFromPath(caminho));
-            Assert.True(StandIn.WaitForLog("PUT storage " + sessao + "/"));
+            // Several files, then one: each question carries only the files of the last attach.
+            host.Run(() => host.Control.AttachFromPath(dois));
+            Assert.True(StandIn.WaitForLog("/anexo-folha.txt "));
             // The scan result follows the upload by about 200 ms.
+            System.Threading.Thread.Sleep(1000);
+            host.Run(() => host.Control.SendMessageFromScript("O que dizem os anexos?"));
+            Assert.True(ControlHost.Until(() => RespostaCom(host, "Arquivos: anexo-receitas.txt, anexo-folha.txt")));
+
+            host.Run(() => host.Control.AttachFromPath(caminho));
+            Assert.True(StandIn.WaitForLog("/anexo-limpo.txt "));
             System.Threading.Thread.Sleep(1000);
             host.Run(() => host.Control.SendMessageFromScript("O que diz o anexo?"));
 
