@@ -6,8 +6,9 @@ namespace HostExample
 {
     /// <summary>
     /// Does what a COM host does and no more: a form with the control docked, the setters from
-    /// the command line, InitializeConetion, and every event printed.
-    /// Usage: HostExample.exe API_BASE_URL CUSTOMER_ID TOKEN USER MODE
+    /// the command line, InitializeConetion, the files to AttachFromPath, and every event printed.
+    /// Usage: HostExample.exe API_BASE_URL CUSTOMER_ID TOKEN USER MODE [FILES]
+    /// FILES: '|'-separated paths; in mode 9 they also answer the held question.
     /// </summary>
     internal static class Program
     {
@@ -15,6 +16,8 @@ namespace HostExample
         private static void Main(string[] args)
         {
             string Arg(int i) => args.Length > i ? args[i] : null;
+            var modo = int.TryParse(Arg(4), out var numero) ? numero : 0;
+            var arquivos = Arg(5);
 
             var form = new Form { Text = "Host de exemplo", Width = 500, Height = 720 };
             var chat = new AIController();
@@ -26,7 +29,14 @@ namespace HostExample
             chat.OnValidateContent += c =>
             {
                 Console.WriteLine("OnValidateContent: " + c);
-                chat.NotifyValidationResult("{\"validated\": true}");
+                if (c.Contains("\"etapa\""))
+                {
+                    // A stage notice of modes 7 and 8: printed, not answered.
+                    return;
+                }
+                chat.NotifyValidationResult(modo == 9 && !string.IsNullOrWhiteSpace(arquivos)
+                    ? string.Join("\n", arquivos.Split('|'))
+                    : "{\"validated\": true}");
             };
             chat.OnApply += () =>
             {
@@ -41,8 +51,15 @@ namespace HostExample
             chat.SetCustomerId(Arg(1));
             chat.SetOnvioToken(Arg(2));
             chat.SetUser(Arg(3));
-            chat.SetMode(int.TryParse(Arg(4), out var modo) ? modo : 0);
-            form.Shown += (s, e) => chat.InitializeConetion();
+            chat.SetMode(modo);
+            form.Shown += (s, e) =>
+            {
+                chat.InitializeConetion();
+                if (!string.IsNullOrWhiteSpace(arquivos))
+                {
+                    chat.AttachFromPath(arquivos);
+                }
+            };
 
             Application.Run(form);
         }
