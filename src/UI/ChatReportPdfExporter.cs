@@ -21,8 +21,8 @@ namespace BelviLor.UI
         /// </summary>
         private const string ConversationHtmlScript = "(function(){ var ma = document.getElementById('messagesArea'); if (!ma) return ''; var c = ma.cloneNode(true); var botoes = c.querySelectorAll('.message-feedback'); for (var i = 0; i < botoes.length; i++) { botoes[i].parentNode.removeChild(botoes[i]); } var msgs = c.querySelectorAll('.chat-message.user, .chat-message.assistant'); var h = ''; for (var j = 0; j < msgs.length; j++) { h += msgs[j].outerHTML; } return h; })();";
 
-        /// <summary>Conteúdo da última bolha do assistente.</summary>
-        private const string LastAssistantHtmlScript = "(function(){ var msgs = document.querySelectorAll('.chat-message.assistant .message-content'); if (!msgs.length) return ''; return msgs[msgs.length - 1].innerHTML || ''; })();";
+        /// <summary>Conteúdo da última resposta (bolha do assistente com linha de avaliação), não de um resultado ou card depois dela.</summary>
+        private const string LastAssistantHtmlScript = "(function(){ var f = document.querySelectorAll('.chat-message.assistant > .message-feedback'); if (!f.length) return ''; var c = f[f.length - 1].parentNode.querySelector('.message-content'); return c ? c.innerHTML || '' : ''; })();";
 
         /// <summary>A conversa inteira (bolhas do usuário e do assistente).</summary>
         public static (bool Success, string Error) TryExportLastReportToPdf(ChatUIHelper helper, WebBrowser webBrowser, Assembly assembly)

@@ -122,6 +122,11 @@
         linha.appendChild(botao('feedback-usar', textos.usar || 'Usar', function () {
             campo('hiddenTransferirDados', textoDe(conteudo));
         }));
+        // Só a última resposta tem o PDF: é ela que saveDiagnosticoPdf salva.
+        var pdfs = document.querySelectorAll('.feedback-pdf');
+        for (var i = 0; i < pdfs.length; i++) {
+            pdfs[i].parentNode.removeChild(pdfs[i]);
+        }
         linha.appendChild(botao('feedback-pdf', textos.pdf || 'PDF', function () {
             campo('hiddenAction', 'saveDiagnosticoPdf');
         }));
