@@ -96,11 +96,11 @@ public class ColetaTests
     public void PastaDaSessao_EstavelPorSessaoEAceitaPeloArmazem()
     {
         var sessao = Guid.NewGuid().ToString();
-        var primeira = ColetaGoldenSessoes.PastaDaSessao("Alia Vínculos!", sessao, new DateTime(2026, 1, 2, 3, 4, 5));
-        var depois = ColetaGoldenSessoes.PastaDaSessao("Alia Vínculos!", sessao, DateTime.Now);
-        var outra = ColetaGoldenSessoes.PastaDaSessao("Alia Vínculos!", Guid.NewGuid().ToString(), new DateTime(2026, 1, 2, 3, 4, 5));
+        var primeira = ColetaGoldenSessoes.PastaDaSessao("Rede Fácil!", sessao, new DateTime(2026, 1, 2, 3, 4, 5));
+        var depois = ColetaGoldenSessoes.PastaDaSessao("Rede Fácil!", sessao, DateTime.Now);
+        var outra = ColetaGoldenSessoes.PastaDaSessao("Rede Fácil!", Guid.NewGuid().ToString(), new DateTime(2026, 1, 2, 3, 4, 5));
 
-        Assert.StartsWith("20260102-030405_alia-v-nculos_", primeira);
+        Assert.StartsWith("20260102-030405_rede-f-cil_", primeira);
         Assert.True(ColetaGoldenStore.NomeDePastaValido(primeira), primeira);
         Assert.Equal(primeira, depois);
         Assert.NotEqual(primeira, outra);
