@@ -160,7 +160,9 @@ namespace BelviLor {
                 ? $"{handler.Method.DeclaringType?.Name}.{handler.Method.Name}" 
                 : "Handler desconhecido";
 
-            if (ex is COMException comEx) {
+            // DynamicInvoke wraps the handler's COMException in a TargetInvocationException.
+            COMException comEx = (ex as TargetInvocationException)?.InnerException as COMException ?? ex as COMException;
+            if (comEx != null) {
                 // Membro não encontrado (DISP_E_MEMBERNOTFOUND) não deve quebrar o fluxo
                 if (comEx.ErrorCode == unchecked((int)0x80020003)) {
                     return; // Silenciosamente ignora

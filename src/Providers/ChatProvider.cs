@@ -259,7 +259,12 @@ namespace BelviLor.Providers
                 }
 
                 // 4. Deserializar resposta do agente (content + id_mensagem)
-                AgentResponse agentResponse = JsonConvert.DeserializeObject<AgentResponse>(invokeResponseText);
+                AgentResponse agentResponse = null;
+                try
+                {
+                    agentResponse = JsonConvert.DeserializeObject<AgentResponse>(invokeResponseText);
+                }
+                catch (JsonException) { }
                 // When the body has no "content" field, or is not an object, the raw response text
                 // becomes the message shown to the user.
                 var invokeResult = agentResponse?.content?.Trim();

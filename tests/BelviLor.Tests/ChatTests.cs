@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelviLor;
 using BelviLor.Core.Models;
+using BelviLor.Core.Utils;
 using BelviLor.Providers;
 using BelviLor.UI;
 using Newtonsoft.Json.Linq;
@@ -209,6 +215,58 @@ public class ChatTests
     }
 
     [Fact]
+    public void HandlerQueFaltaNoHostCom_NaoAbreCaixaEOsSeguintesRecebem()
+    {
+        using (var host = new ControlHost())
+        {
+            var recebidos = new List<string>();
+            host.Run(() =>
+            {
+                host.Control.OnCopyMessage += t => throw new COMException("membro", unchecked((int)0x80020003));
+                host.Control.OnCopyMessage += t => recebidos.Add(t);
+            });
+            host.Control.BeginInvoke(new Action(() => host.Control.CopyMessage("texto")));
+            ControlHost.Until(() => recebidos.Count > 0, 3000);
+            var caixas = host.Run(() => Application.OpenForms.Cast<Form>().Where(f => f.Text.Contains("Handler")).ToList());
+            host.Run(() => caixas.ForEach(f => f.Close()));
+            Assert.Empty(caixas);
+            Assert.True(ControlHost.Until(() => recebidos.Count == 1, 3000));
+        }
+    }
+
+    [Fact]
+    public void RespostaDoAgenteEmTextoPuro_ViraAMensagem()
+    {
+        var livre = new TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        var url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        var servidor = new HttpListener();
+        servidor.Prefixes.Add(url + "/");
+        servidor.Start();
+        try
+        {
+            Task.Run(() =>
+            {
+                while (servidor.IsListening)
+                {
+                    var ctx = servidor.GetContext();
+                    var corpo = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath.EndsWith("/invoke") ? "Resposta em texto" : "{}");
+                    ctx.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                    ctx.Response.Close();
+                }
+            });
+            var resposta = new ChatProvider(url).SendMessageAsync("pergunta", "agente", null, "cliente", "sessao-1").Result;
+            Assert.True(resposta.Success, resposta.Message);
+            Assert.Equal("Resposta em texto", resposta.Message);
+        }
+        finally
+        {
+            servidor.Close();
+        }
+    }
+
+    [Fact]
     public void TentarDeNovoNoSelo_AbreASessaoEConectaOSocket()
     {
         // The page's pill puts retryConnection in #hiddenAction; the control then runs this.
@@ -337,6 +395,15 @@ public class ChatTests
     public void ErroDoServidor_MensagemDadaOuDoStatus(string mensagem, int? status, string esperado)
     {
         Assert.Contains(esperado, ChatUIHelper.MensagemDeErroDoServidor(mensagem, status));
+    }
+
+    [Fact]
+    public void RecursoDaPagina_OutroPrefixoAchaOMesmoArquivoEONomeQueFaltaFalha()
+    {
+        var assembly = typeof(AIController).Assembly;
+        Assert.Equal(EmbeddedResourceReader.Read(assembly, "BelviLor.Resources.Chat.styles.chat.pdf.css"),
+            EmbeddedResourceReader.Read(assembly, "Outro.Resources.Chat.styles.chat.pdf.css"));
+        Assert.Throws<System.IO.FileNotFoundException>(() => EmbeddedResourceReader.Read(assembly, "BelviLor.Resources.Chat.styles.tema.css"));
     }
 
     [Theory]

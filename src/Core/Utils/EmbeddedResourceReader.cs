@@ -30,10 +30,9 @@ namespace BelviLor.Core.Utils
             if (stream == null)
             {
                 var names = assembly.GetManifestResourceNames();
-                // Only the last dot-separated segment is kept. For
-                // "BelviLor.Resources.Chat.chat.css" that is "css", so the search below can match
-                // any resource containing that text.
-                var fileName = resourceName.Split('.').Last();
+                // The file name is the last two dot-separated segments: for
+                // "BelviLor.Resources.Chat.styles.chat.css" that is "chat.css", whatever the prefix.
+                var fileName = string.Join(".", resourceName.Split('.').Reverse().Take(2).Reverse());
                 var realName = Array.Find(names, r => r.EndsWith(fileName, StringComparison.OrdinalIgnoreCase) || r.IndexOf(fileName, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (realName != null) stream = assembly.GetManifestResourceStream(realName);
                 if (stream == null)
