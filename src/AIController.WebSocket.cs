@@ -674,7 +674,8 @@ namespace BelviLor
         /// <summary>
         /// Sends a user message: draws the bubble, then on a background task tries the socket
         /// (authenticating, creating the session and connecting if needed) and falls back to HTTP.
-        /// _isSendingMessage is cleared in the finally.
+        /// _isSendingMessage is cleared in the finally, unless the socket took the question: then
+        /// its reply clears it.
         /// </summary>
         public void SendMessageFromScript(string message)
         {
@@ -721,6 +722,7 @@ namespace BelviLor
 
             _ = Task.Run(async () =>
             {
+                bool enviadoPeloSocket = false;
                 try
                 {
                     // Session file URLs win over the single last upload; with neither, no files
@@ -785,6 +787,7 @@ namespace BelviLor
                         // The socket path ends here; the reply and the busy flags are handled by
                         // HandleWebSocketAgentResponse.
                         await _webSocketProvider.SendAgentRequestAsync(_currentSessionId, message, fileUrls, null);
+                        enviadoPeloSocket = true;
                         return;
                     }
 
@@ -809,7 +812,10 @@ namespace BelviLor
                 }
                 finally
                 {
-                    _isSendingMessage = false;
+                    if (!enviadoPeloSocket)
+                    {
+                        _isSendingMessage = false;
+                    }
                 }
             });
         }
@@ -848,7 +854,11 @@ namespace BelviLor
 
                 string agentId = _config.EffectiveAgentId ?? ChatPersonalization.GetAgentIdForStyle(_config.ChatUIStyle);
                 var response = await _chatProvider.SendMessageAsync(message, agentId, null, _config.CustomerId, _currentSessionId, fileUrls, null);
-                if (response != null && !string.IsNullOrEmpty(response.Message))
+                if (response != null && !response.Success)
+                {
+                    InvokeOnUI(() => ShowSendErrorInChat(BuildErrorDetail(response.Message)));
+                }
+                else if (response != null && !string.IsNullOrEmpty(response.Message))
                 {
                     InvokeOnUI(() =>
                     {
@@ -913,13 +923,7 @@ namespace BelviLor
                     await Task.Delay(200);
                     if (!IsDisposed && !Disposing && webBrowser1 != null && !webBrowser1.IsDisposed)
                     {
-                        InvokeOnUI(() =>
-                        {
-                            if (webBrowser1.Document != null && webBrowser1.Document.Body != null)
-                            {
-                                ProcessMessageReceived(jsonData);
-                            }
-                        });
+                        InvokeOnUI(() => ProcessMessageReceived(jsonData));
                     }
                 });
                 return;
@@ -970,8 +974,6 @@ namespace BelviLor
                     string finalContent = string.IsNullOrEmpty(_streamingState.AccumulatedContent)
                         ? content
                         : _streamingState.AccumulatedContent + content;
-                    finalContent = DataTransformer.DecodeHtmlEntities(finalContent);
-                    finalContent = DataTransformer.CleanUnicodeCharacters(finalContent);
                     finalContent = StringUtils.StripTrailingSubstring(finalContent, _lastUserMessageSent);
 
                     if (_config?.ChatUIStyle == ChatUIStyle.Rubricas && _chatUIHelper.ContentHasRubrica(finalContent))
