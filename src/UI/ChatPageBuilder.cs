@@ -112,7 +112,6 @@ namespace BelviLor.UI
             // escaping the entities produced by the later replacements.
             string userNameForHtml = userName
                 .Replace("&", "&amp;")
-                .Replace("\\", "\\\\")
                 .Replace("\"", "&quot;")
                 .Replace("<", "&lt;")
                 .Replace(">", "&gt;");
@@ -129,7 +128,6 @@ namespace BelviLor.UI
             }
             string welcomeLine2ForHtml = welcomeLine2
                 .Replace("&", "&amp;")
-                .Replace("\\", "\\\\")
                 .Replace("\"", "&quot;")
                 .Replace("<", "&lt;")
                 .Replace(">", "&gt;");
@@ -137,7 +135,7 @@ namespace BelviLor.UI
             // Adiciona data attribute no body para facilitar identificação
             html = Regex.Replace(html,
                 @"<body(\s[^>]*)?>",
-                $@"<body$1 data-welcome-user=""{userNameForHtml}"" data-welcome-line2=""{welcomeLine2ForHtml}"">",
+                m => $@"<body{m.Groups[1].Value} data-welcome-user=""{userNameForHtml}"" data-welcome-line2=""{welcomeLine2ForHtml}"">",
                 RegexOptions.IgnoreCase);
 
             // Se não encontrou o body, tenta outra forma
@@ -204,12 +202,12 @@ namespace BelviLor.UI
             {
                 html = Regex.Replace(html,
                     @"<title>.*?</title>",
-                    $"<title>{SecurityElement.Escape(personalization.Title)}</title>",
+                    m => $"<title>{SecurityElement.Escape(personalization.Title)}</title>",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
                 html = Regex.Replace(html,
                     @"<h1\s+class=[""']tria-title[""']>.*?</h1>",
-                    $"<h1 class=\"tria-title\">{SecurityElement.Escape(personalization.Title)}</h1>",
+                    m => $"<h1 class=\"tria-title\">{SecurityElement.Escape(personalization.Title)}</h1>",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
             }
 
@@ -225,21 +223,22 @@ namespace BelviLor.UI
             // Primeiro tenta com class antes de id, aceitando outros atributos entre eles
             html = Regex.Replace(html,
                 @"<p\s+[^>]*class=[""']tria-subtitle[""'][^>]*id=[""']triaSubtitle[""'][^>]*>.*?</p>",
-                $"<p class=\"{subtitleClass}\" id=\"triaSubtitle\">{subtitleText}</p>",
+                m => $"<p class=\"{subtitleClass}\" id=\"triaSubtitle\">{subtitleText}</p>",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             // Depois tenta no formato exato: <p class="tria-subtitle" id="triaSubtitle">
             html = Regex.Replace(html,
                 @"<p\s+class=[""']tria-subtitle[""']\s+id=[""']triaSubtitle[""']>.*?</p>",
-                $"<p class=\"{subtitleClass}\" id=\"triaSubtitle\">{subtitleText}</p>",
+                m => $"<p class=\"{subtitleClass}\" id=\"triaSubtitle\">{subtitleText}</p>",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-            // Se ainda houver o id, substitui o conteúdo e garante as classes corretas
-            if (html.Contains("id=\"triaSubtitle\""))
+            // Se o id ficou num formato que as anteriores não trocaram, substitui o conteúdo e
+            // garante as classes corretas
+            if (html.Contains("id=\"triaSubtitle\"") && !html.Contains($"<p class=\"{subtitleClass}\" id=\"triaSubtitle\">"))
             {
                 html = Regex.Replace(html,
                     @"id=[""']triaSubtitle[""'][^>]*>.*?</p>",
-                    $"id=\"triaSubtitle\" class=\"{subtitleClass}\">{subtitleText}</p>",
+                    m => $"id=\"triaSubtitle\" class=\"{subtitleClass}\">{subtitleText}</p>",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
             }
 
@@ -248,7 +247,7 @@ namespace BelviLor.UI
                 // The SVG is inserted without escaping, as markup, so it must be valid HTML.
                 html = Regex.Replace(html,
                     @"(<div\s+class=[""']sparkle-icon-inner[""']>)(.*?)(</div>)",
-                    $"$1{personalization.IconSvg}$3",
+                    m => m.Groups[1].Value + personalization.IconSvg + m.Groups[3].Value,
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
             }
 
@@ -258,7 +257,7 @@ namespace BelviLor.UI
                 // left unchanged.
                 html = Regex.Replace(html,
                     @"placeholder=[""']Digite sua pergunta para o TRIA[""']",
-                    $"placeholder=\"{SecurityElement.Escape(personalization.Placeholder)}\"",
+                    m => $"placeholder=\"{SecurityElement.Escape(personalization.Placeholder)}\"",
                     RegexOptions.IgnoreCase);
             }
 
