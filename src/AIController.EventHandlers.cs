@@ -410,7 +410,7 @@ namespace BelviLor
 
         public void CancelCurrentRequest()
         {
-            _chatUIHelper.HideTypingIndicator(webBrowser1);
+            _chatUIHelper?.HideTypingIndicator(webBrowser1);
         }
 
         /// <summary>

@@ -671,8 +671,8 @@ namespace BelviLor
                     AdjustMessagesAreaHeight();
                     AtivarColetaGoldenNaPagina();
 
-                    // Each load replaces the resize timer; the Resize handlers below are added
-                    // again on every load and are never removed.
+                    // Each load replaces the resize timer; the Resize handlers below are added on
+                    // the first load only.
                     if (_resizeTimer != null)
                     {
                         _resizeTimer.Stop();
@@ -692,22 +692,26 @@ namespace BelviLor
                     };
                     _resizeTimer.Start();
 
-                    webBrowser1.Resize += (s, args) =>
+                    if (!_resizeHandlersAdded)
                     {
-                        if (!IsDisposed && !Disposing && webBrowser1 != null && !webBrowser1.IsDisposed)
+                        _resizeHandlersAdded = true;
+                        webBrowser1.Resize += (s, args) =>
                         {
-                            Thread.Sleep(100);
-                            AdjustMessagesAreaHeight();
-                        }
-                    };
-                    Resize += (s, args) =>
-                    {
-                        if (!IsDisposed && !Disposing && webBrowser1 != null && !webBrowser1.IsDisposed)
+                            if (!IsDisposed && !Disposing && webBrowser1 != null && !webBrowser1.IsDisposed)
+                            {
+                                Thread.Sleep(100);
+                                AdjustMessagesAreaHeight();
+                            }
+                        };
+                        Resize += (s, args) =>
                         {
-                            Thread.Sleep(50);
-                            AdjustMessagesAreaHeight();
-                        }
-                    };
+                            if (!IsDisposed && !Disposing && webBrowser1 != null && !webBrowser1.IsDisposed)
+                            {
+                                Thread.Sleep(50);
+                                AdjustMessagesAreaHeight();
+                            }
+                        };
+                    }
 
                     // Connects by itself once, only when the parent form's title contains the
                     // given text; otherwise the host must call InitializeConetion.

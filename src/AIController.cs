@@ -52,6 +52,7 @@ namespace BelviLor
         private int _webSocketConnectionFailures;
         private AIChatConfig _config;
         private System.Windows.Forms.Timer _resizeTimer;
+        private bool _resizeHandlersAdded;
         private System.Windows.Forms.Timer _checkHiddenFieldsTimer;
         private bool _exportandoPdfBalao;
         private ChatUIHelper _chatUIHelper;

@@ -38,7 +38,7 @@ namespace BelviLor.Core
         {
             try
             {
-                var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
+                using var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
                 if (chave == null)
                     return false;
 
@@ -55,7 +55,7 @@ namespace BelviLor.Core
         {
             try
             {
-                var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
+                using var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
                 if (chave == null)
                     return false;
 
@@ -72,7 +72,7 @@ namespace BelviLor.Core
         {
             try
             {
-                var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
+                using var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
                 if (chave == null)
                     return false;
 
@@ -92,7 +92,7 @@ namespace BelviLor.Core
         {
             try
             {
-                var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
+                using var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
                 if (chave == null)
                     return true;
 
@@ -201,7 +201,7 @@ namespace BelviLor.Core
         {
             try
             {
-                var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
+                using var chave = Registry.LocalMachine.OpenSubKey(RegistryPath);
                 if (chave == null)
                     return String.Empty;
 

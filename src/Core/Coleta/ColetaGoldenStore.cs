@@ -184,7 +184,8 @@ namespace BelviLor.Core.Coleta
 
             // A missing or non-numeric "formato" counts as 0 and is refused; only format 1 is
             // accepted.
-            if (((int?)caso["formato"]).GetValueOrDefault() != 1)
+            int formato;
+            if (!int.TryParse((string)(caso["formato"] as JValue), out formato) || formato != 1)
             {
                 throw new ColetaGoldenException(400, "formato do caso desconhecido");
             }
