@@ -230,7 +230,7 @@ public class ChatTests
             var caixas = host.Run(() => Application.OpenForms.Cast<Form>().Where(f => f.Text.Contains("Handler")).ToList());
             host.Run(() => caixas.ForEach(f => f.Close()));
             Assert.Empty(caixas);
-            Assert.True(ControlHost.Until(() => recebidos.Count == 1, 3000));
+            Assert.Equal(new[] { "texto" }, recebidos);
         }
     }
 
