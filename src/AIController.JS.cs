@@ -71,7 +71,7 @@ namespace BelviLor
             {
                 try
                 {
-                    string displayName = BelviLor.Core.Utils.StringUtils.ToDisplayName(_config?.User ?? "Usuário");
+                    string displayName = StringUtils.ToDisplayName(_config?.User ?? "Usuário");
                     webBrowser1.Document?.InvokeScript("eval", new[] { ChatInputScripts.GetResetChatAndShowWelcomeScript(displayName) });
                     // A página foi reiniciada: reativa nela a coleta do golden.
                     AtivarColetaGoldenNaPagina();
@@ -209,13 +209,13 @@ namespace BelviLor
                 // Aplicar configuração
                 SetConfig(_pendingConfig);
 
-                System.Threading.Tasks.Task.Run(async () =>
+                Task.Run(async () =>
                 {
-                    await System.Threading.Tasks.Task.Delay(300);
+                    await Task.Delay(300);
 
-                    System.Threading.Tasks.Task.Run(async () =>
+                    Task.Run(async () =>
                     {
-                        await System.Threading.Tasks.Task.Delay(200);
+                        await Task.Delay(200);
 
                         if (!IsDisposed && !Disposing)
                         {
@@ -225,9 +225,9 @@ namespace BelviLor
                                 {
                                     UpdateButtonState();
 
-                                    System.Threading.Tasks.Task.Run(async () =>
+                                    Task.Run(async () =>
                                     {
-                                        await System.Threading.Tasks.Task.Delay(500);
+                                        await Task.Delay(500);
                                         InvokeOnUI(() =>
                                         {
                                             UpdateSubtitleInBrowser();
@@ -411,9 +411,9 @@ namespace BelviLor
 
                         // Subtitle and placeholder are written again after 100 ms, in case page
                         // scripts overwrite them.
-                        System.Threading.Tasks.Task.Run(async () =>
+                        Task.Run(async () =>
                         {
-                            await System.Threading.Tasks.Task.Delay(100);
+                            await Task.Delay(100);
                             InvokeOnUIThread(() =>
                             {
                                 UpdateSubtitleInBrowser();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -100,8 +101,8 @@ namespace BelviLor
         private static readonly object AssemblyResolveLock = new object();
         private static bool _assemblyResolveRegistered;
 
-        private static readonly global::System.Collections.Generic.HashSet<string> RuntimeDependencyNames =
-            new global::System.Collections.Generic.HashSet<string>(global::System.StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> RuntimeDependencyNames =
+            new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "Newtonsoft.Json",
                 "NReco.PdfGenerator",
@@ -179,7 +180,7 @@ namespace BelviLor
                 return false;
             }
 
-            var probeDirectories = new global::System.Collections.Generic.HashSet<string>(global::System.StringComparer.OrdinalIgnoreCase);
+            var probeDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             try
             {

@@ -444,7 +444,7 @@ namespace BelviLor
         private async Task<(bool Success, string ErrorDetail)> SendViaHttpFallbackAsync(string message, string[] fileUrls)
         {
             string customerId = _config.CustomerId;
-            string agentId = _config.EffectiveAgentId ?? BelviLor.Core.Models.ChatPersonalization.GetAgentIdForStyle(_config.ChatUIStyle);
+            string agentId = _config.EffectiveAgentId ?? ChatPersonalization.GetAgentIdForStyle(_config.ChatUIStyle);
             var response = await _chatProvider.SendMessageAsync(message, agentId, null, customerId, _currentSessionId, fileUrls, null);
             if (!response.Success)
             {
@@ -461,12 +461,12 @@ namespace BelviLor
             InvokeOnUI(() =>
             {
                 _chatUIHelper.HideTypingIndicator(webBrowser1);
-                if (BelviLor.Core.Models.ChatPersonalization.HideUploadStatusWhenAgentResponseCompletes(_config?.ChatUIStyle ?? BelviLor.Core.Models.ChatUIStyle.Padrao))
+                if (ChatPersonalization.HideUploadStatusWhenAgentResponseCompletes(_config?.ChatUIStyle ?? ChatUIStyle.Padrao))
                 {
                     _chatUIHelper.HideUploadStatusIndicator(webBrowser1);
                 }
                 _streamingState.CurrentStreamingId = streamingId;
-                if (_config?.ChatUIStyle == BelviLor.Core.Models.ChatUIStyle.Rubricas && _chatUIHelper.ContentHasRubrica(msg))
+                if (_config?.ChatUIStyle == ChatUIStyle.Rubricas && _chatUIHelper.ContentHasRubrica(msg))
                 {
                     string rubricaJson = RubricaResponseParser.ExtractAndBuildNormalizedJson(msg);
                     if (!string.IsNullOrEmpty(rubricaJson))
@@ -476,7 +476,7 @@ namespace BelviLor
                 }
                 _chatUIHelper.UpdateStreamingMessage(webBrowser1, streamingId, msg, true);
                 SetApiMessageIdOnDom(streamingId, response.AgentMessageId);
-                if (_config?.ChatUIStyle == BelviLor.Core.Models.ChatUIStyle.Formulas && UI.ChatStyleFormulas.HasActualFormulaContent(msg))
+                if (_config?.ChatUIStyle == ChatUIStyle.Formulas && ChatStyleFormulas.HasActualFormulaContent(msg))
                 {
                     _lastAssistantMessageHadFormulaWarning = true;
                 }
@@ -556,11 +556,11 @@ namespace BelviLor
         /// </summary>
         private static bool IsWebSocketConnectionError(Exception ex)
         {
-            if (ex is System.Net.WebSockets.WebSocketException) return true;
+            if (ex is WebSocketException) return true;
             if (ex is OperationCanceledException) return true;
             if (ex is TimeoutException) return true;
             if (ex is InvalidOperationException ioex && ioex.InnerException != null &&
-                (ioex.InnerException is System.Net.WebSockets.WebSocketException ||
+                (ioex.InnerException is WebSocketException ||
                  ioex.InnerException is System.Net.Sockets.SocketException ||
                  ioex.InnerException is OperationCanceledException))
                 return true;

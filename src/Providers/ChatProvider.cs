@@ -397,7 +397,7 @@ namespace BelviLor.Providers
 
                 // Adds a 20 s cancellation on top of the client's 30 s timeout, so session
                 // creation here gives up first and throws TaskCanceledException.
-                using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20)))
+                using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
                 {
                     HttpResponseMessage sessionResponse = await _httpClient.SendAsync(sessionRequest, cts.Token);
                     string sessionResponseText = await sessionResponse.Content.ReadAsStringAsync();
@@ -439,8 +439,8 @@ namespace BelviLor.Providers
                 // With no agent given, the agent of the default UI style is used so that a session
                 // can still be created for the upload.
                 if (string.IsNullOrWhiteSpace(agentIdParaSessao))
-                    agentIdParaSessao = BelviLor.Core.Models.ChatPersonalization.GetAgentIdForStyle(
-                        BelviLor.Core.Models.ChatUIStyle.Padrao, null);
+                    agentIdParaSessao = ChatPersonalization.GetAgentIdForStyle(
+                        ChatUIStyle.Padrao, null);
                 
                 sessionId = await EnsureSessionAsync(customerId, agentIdParaSessao, sessionId);
                 if (string.IsNullOrWhiteSpace(sessionId))
@@ -739,7 +739,7 @@ namespace BelviLor.Providers
             }
         }
 
-        private static ChatResponse BuildErrorResponse(System.Net.HttpStatusCode statusCode, string responseText, string step)
+        private static ChatResponse BuildErrorResponse(HttpStatusCode statusCode, string responseText, string step)
         {   
             var customMessage = GetHttpStatusDescription((int)statusCode);
             string responseError = responseText; // Padrão: o texto bruto se não for JSON
@@ -773,7 +773,7 @@ namespace BelviLor.Providers
             }
 
             // Quota excedida (429 com error=quota_exceeded e retryAfterSeconds): mensagem consolidada e código sintético.
-            if (statusCode == (System.Net.HttpStatusCode)429 &&
+            if (statusCode == (HttpStatusCode)429 &&
                 TentarLerQuotaExcedida(responseText, out int? retryAfterSeconds))
             {
                 codeParsed = "QuotaExceeded";
