@@ -120,10 +120,9 @@ namespace BelviLor
         {
             try
             {
-                string jsonCopy = json;
                 this.BeginInvoke(new Action(() =>
                 {
-                    ProcessNotifyValidationResult(jsonCopy);
+                    ProcessNotifyValidationResult(json);
                 }));
             }
             catch (Exception ex)

@@ -621,10 +621,10 @@ namespace BelviLor
                 }
 
                 _analyticsPbHost.Start(null, null, _config,
-                    new Func<Task<string>>(ObterPartnerTokenAsync),
-                    new Func<string>(() => string.IsNullOrWhiteSpace(_config?.CustomerId)
+                    ObterPartnerTokenAsync,
+                    () => string.IsNullOrWhiteSpace(_config?.CustomerId)
                         ? _pendingConfig?.CustomerId
-                        : _config.CustomerId));
+                        : _config.CustomerId);
             }
             catch (Exception ex)
             {

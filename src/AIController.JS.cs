@@ -473,11 +473,10 @@ namespace BelviLor
         public void SetCustomerId(string customerId)
         {
             EnsurePendingConfig();
-            string trimmed = customerId ?? string.Empty;
-            _pendingConfig.CustomerId = trimmed;
+            _pendingConfig.CustomerId = customerId ?? string.Empty;
             if (_config != null)
             {
-                _config.CustomerId = trimmed;
+                _config.CustomerId = _pendingConfig.CustomerId;
             }
         }
 

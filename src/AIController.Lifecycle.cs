@@ -326,8 +326,7 @@ namespace BelviLor
                     return candidate;
                 }
 
-                var parent = Directory.GetParent(current)?.FullName;
-                current = parent;
+                current = Directory.GetParent(current)?.FullName;
             }
 
             return null;

@@ -408,8 +408,7 @@ namespace BelviLor.Providers
                         throw new HttpRequestException(GetHttpStatusDescription((int)sessionResponse.StatusCode));
                     }
 
-                    string result = TryGetSessionId(sessionResponseText);
-                    return result;
+                    return TryGetSessionId(sessionResponseText);
                 }
             }
         }

@@ -104,8 +104,7 @@ namespace BelviLor.UI
                 Color.FromArgb(107, 101, 96)));
 
             // A null warning list is treated as empty so no warning labels are added.
-            var avisosSeguros = avisos ?? new string[0];
-            foreach (var aviso in avisosSeguros)
+            foreach (var aviso in avisos ?? new string[0])
             {
                 painel.Controls.Add(Texto(aviso, Color.FromArgb(154, 91, 0)));
             }
