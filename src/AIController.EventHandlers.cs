@@ -167,7 +167,7 @@ namespace BelviLor
                 {
                     return;
                 }
-                bool validoNumerico = false;
+                bool valido = false;
                 try
                 {
                     var root = JToken.Parse(trimmed) as JObject;
@@ -191,13 +191,12 @@ namespace BelviLor
                         }
 
                         var validatedToken = root["validated"];
-                        validoNumerico = validatedToken != null && validatedToken.Value<bool>();
+                        valido = validatedToken != null && validatedToken.Value<bool>();
                         lock (_autoAttachMultiFileLock)
                         {
                             // A valid result counts one acknowledged file; after the last one the
-                            // flow is cleared and Apply is called once. The single & evaluates
-                            // both sides, which gives the same result here.
-                            if (_autoAttachMultiFileTotal > 0 & validoNumerico)
+                            // flow is cleared and Apply is called once.
+                            if (_autoAttachMultiFileTotal > 0 && valido)
                             {
                                 _autoAttachMultiFileWaitingForAck = false;
                                 _autoAttachMultiFileSentCount++;
@@ -240,7 +239,7 @@ namespace BelviLor
 
                         if (_config?.ChatUIStyle == ChatUIStyle.Formulas)
                         {
-                            if (validoNumerico)
+                            if (valido)
                             {
                                 Apply();
                             }
@@ -257,7 +256,7 @@ namespace BelviLor
                         }
                         else
                         {
-                            _chatUIHelper?.InjectOperationResult(webBrowser1, "assistant", validoNumerico);
+                            _chatUIHelper?.InjectOperationResult(webBrowser1, "assistant", valido);
                         }
                     }
                 }

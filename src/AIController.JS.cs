@@ -239,13 +239,13 @@ namespace BelviLor
                             var styleForAutoAttach = _config?.ChatUIStyle ?? ChatUIStyle.Padrao;
                             var explicitAttachFlow = ChatPersonalization.IsStyleWithAnexarQuestionarResponderAutomatico(styleForAutoAttach);
                             var analisadorRelatorios = ChatPersonalization.IsStyleWithAnalyticsPbHost(styleForAutoAttach);
-                            var headlessVínculo = ChatPersonalization.IsStyleComVinculoHeadless(styleForAutoAttach);
+                            var headlessVinculo = ChatPersonalization.IsStyleComVinculoHeadless(styleForAutoAttach);
                             if (analisadorRelatorios)
                             {
                                 TryAutoAttachAfterLoad();
                                 return;
                             }
-                            else if (headlessVínculo)
+                            else if (headlessVinculo)
                             {
                                 TryAutoAttachAfterLoad();
                                 return;

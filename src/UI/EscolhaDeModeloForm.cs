@@ -95,7 +95,7 @@ namespace BelviLor.UI
             {
                 var opcao = Opcoes[i];
                 // All buttons share one container, so checking one unchecks the others.
-                var escolhido = new RadioButton
+                var botao = new RadioButton
                 {
                     Text = opcao.Titulo,
                     Location = new Point(20, altura),
@@ -114,9 +114,9 @@ namespace BelviLor.UI
                     Text = opcao.Detalhe,
                 };
 
-                Controls.Add(escolhido);
+                Controls.Add(botao);
                 Controls.Add(detalhe);
-                _botoes[i] = escolhido;
+                _botoes[i] = botao;
                 // Each option takes 72 pixels: 22 for the radio title, then a 34-pixel detail
                 // label and spacing.
                 altura += 72;
