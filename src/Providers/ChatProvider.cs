@@ -468,7 +468,7 @@ namespace BelviLor.Providers
                     {
                         bool isForbidden = postResponse.StatusCode == HttpStatusCode.Forbidden || ResponseIndicaFalhaSeguranca(postResponseText);
                         string msgErro = isForbidden
-                            ? "Arquivo com falha de segurança"
+                            ? ErroMensagens.ArquivoFalhaSeguranca
                             : $"Erro ao registrar arquivo ({(int)postResponse.StatusCode}): {TryGetErrorMessage(postResponseText)}";
                         return new SessionFileUploadResponse { Success = false, Error = postResponseText, Message = msgErro };
                     }
@@ -509,7 +509,7 @@ namespace BelviLor.Providers
                             string errBody = await putResponse.Content.ReadAsStringAsync();
                             bool isForbidden = putResponse.StatusCode == HttpStatusCode.Forbidden || ResponseIndicaFalhaSeguranca(errBody);
                             string msgErro = isForbidden
-                                ? "Arquivo com falha de segurança"
+                                ? ErroMensagens.ArquivoFalhaSeguranca
                                 : $"Erro ao enviar arquivo ao armazenamento ({(int)putResponse.StatusCode}).";
                             return new SessionFileUploadResponse { Success = false, Error = errBody, Message = msgErro };
                         }

@@ -26,8 +26,8 @@ namespace BelviLor.UI
         /// </summary>
         public static string Build(Assembly assembly, AIChatConfig config)
         {
-            string html = EmbeddedResourceReader.Read(assembly, "BelviLor.Resources.Chat.chat.html");
-            string css = EmbeddedResourceReader.Read(assembly, "BelviLor.Resources.Chat.styles.chat.css");
+            string html = EmbeddedResourceReader.Read(assembly, NamespacePrefix + ".chat.html");
+            string css = EmbeddedResourceReader.Read(assembly, NamespacePrefix + ".styles.chat.css");
 
             StringBuilder jsContent = new StringBuilder();
 
@@ -37,7 +37,7 @@ namespace BelviLor.UI
                 // found, the search by file name is used instead.
                 try
                 {
-                    string content = EmbeddedResourceReader.Read(assembly, "BelviLor.Resources.Chat.js." + jsFile);
+                    string content = EmbeddedResourceReader.Read(assembly, NamespacePrefix + ".js." + jsFile);
                     jsContent.AppendLine(content);
                     jsContent.AppendLine();
                 }
