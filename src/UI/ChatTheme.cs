@@ -1,7 +1,7 @@
 namespace BelviLor.UI
 {
     /// <summary>
-    /// Fonte de verdade centralizada dos tokens de cor do ChatUI (DCT-6).
+    /// Fonte de verdade centralizada dos tokens de cor do ChatUI.
     /// Provê strings hex globais para consumo direto,
     /// eliminando cada estilo duplicado de literais mágicos.
     /// </summary>

@@ -8,20 +8,20 @@ using Newtonsoft.Json.Linq;
 
 namespace BelviLor.Core.Coleta
 {
-    /// <summary>Gravador atomico da coleta. Os limites sao 150MB O5 por anexo e
-    /// 20MB O6 por caso.json, cada um com seu proprio 413.</summary>
+    /// <summary>Gravador atomico da coleta. Os limites sao 150MB por anexo e
+    /// 20MB por caso.json, cada um com seu proprio 413.</summary>
     public sealed class ColetaGoldenStore
     {
         /// <summary>
         /// 150 MiB, that is 150 * 1024 * 1024 = 157286400 bytes; it is checked both against the
         /// announced size and against the bytes actually read.
         /// </summary>
-        public const long LimiteAnexoBytes = 157286400L; // O5
+        public const long LimiteAnexoBytes = 157286400L;
         /// <summary>
         /// 20 MiB (20 * 1024 * 1024). GravarCaso compares it with the string's character count, not
         /// its encoded byte count.
         /// </summary>
-        public const int LimiteCasoBytes = 20971520;     // O6
+        public const int LimiteCasoBytes = 20971520;
 
         /// <summary>
         /// Folder names have the shape digits8-digits6_slug_suffix6, lowercase only. Anything else

@@ -164,7 +164,7 @@ namespace BelviLor.Core.Utils
             return JsonConvert.SerializeObject(token, Formatting.None);
         }
 
-        /// <summary>获取对象中的字符串值并trim空白字符。</summary>
+        /// <summary>Obtém o valor da chave como string, sem os espaços das pontas.</summary>
         public static string GetString(JObject obj, string key)
         {
             if (obj == null) return null;
