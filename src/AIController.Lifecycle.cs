@@ -379,10 +379,7 @@ namespace BelviLor
                 _webSocketProvider = null;
             }
 
-            if (_chatProvider != null)
-            {
-                _chatProvider = null;
-            }
+            _chatProvider = null;
 
             if (_analyticsPbHost != null)
             {
